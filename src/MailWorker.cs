@@ -1,4 +1,5 @@
 using System;
+using Alarm;
 using System.Collections.Generic;
 using MailTools;
 using System.Timers;
@@ -34,7 +35,7 @@ class MailWorker
                 System.Threading.Monitor.TryEnter(_syncobj, ref lockTaken);
                 if (smtpMailsQueue.Count > ArrayLookup.GetInt(7))
                 {
-                    Logger2.AppLog(StringTable.bai(6694) + smtpMailsQueue.Count.ToString());
+                    Global.WriteLog(StringTable.bai(6694) + smtpMailsQueue.Count.ToString());
                 }
                 while (smtpMailsQueue.Count > 0)
                 {
@@ -52,7 +53,7 @@ class MailWorker
         }
         catch (Exception ex)
         {
-            Logger2.AppLog(StringTable.bai(6676), ex);
+            Global.WriteException(StringTable.bai(6676), ex);
             return;
         }
         finally
@@ -71,33 +72,33 @@ class MailWorker
 
     internal int SendQueuedMail(MailXML mXml)
     {
-        PipeClient.SendToPipe(StringTable.bai(7142) + Logger2.Config.NoChunking.ToString());
-        return mail.SendMail(GuidStringifier.ccx(mXml.GUID.ToString(StringTable.bai(7157))), mXml.Server, mXml.Port, mXml.User, mXml.Pass, mXml.Timeout, mXml.To, mXml.From, mXml.Subject, mXml.Body, mXml.SSLMode, mXml.Auth, mXml.AttachmentFiles, smtpMailsQueue.Count, Logger2.Config.NoChunking, mXml, Logger2.Config.MaxQueueMessagesPerSMTPSession);
+        Tron.WriteToTron(StringTable.bai(7142) + Global.Cfg.NoChunking.ToString());
+        return mail.SendMail(mXml.GUID.ToString(StringTable.bai(7157)).ToUpper(), mXml.Server, mXml.Port, mXml.User, mXml.Pass, mXml.Timeout, mXml.To, mXml.From, mXml.Subject, mXml.Body, mXml.SSLMode, mXml.Auth, mXml.AttachmentFiles, smtpMailsQueue.Count, Global.Cfg.NoChunking, mXml, Global.Cfg.MaxQueueMessagesPerSMTPSession);
     }
 
     internal int ReceiveMail(MailXML mXml)
     {
-        bool removeMailAfterWork = Logger2.Config.RemoveMailAfterWork;
+        bool removeMailAfterWork = Global.Cfg.RemoveMailAfterWork;
         if (removeMailAfterWork)
         {
             mXml.RemoveMail = 1;
         }
-        int retGetMail = mail.GetPOP3Msg(mXml.Timeout, mXml.Server, mXml.Port, mXml.User, mXml.Pass, mXml.RemoveMail, mXml.SSLMode, mXml.Auth, Logger2.Config.EnableMailAttachmentForward);
-        Logger2.AppLog(StringTable.bai(7037) + retGetMail.ToString());
+        int retGetMail = mail.GetPOP3Msg(mXml.Timeout, mXml.Server, mXml.Port, mXml.User, mXml.Pass, mXml.RemoveMail, mXml.SSLMode, mXml.Auth, Global.Cfg.EnableMailAttachmentForward);
+        Global.WriteLog(StringTable.bai(7037) + retGetMail.ToString());
         return retGetMail;
     }
 
     internal string GetUnreadMail(MailXML mXml)
     {
         string templateString = mail.GetNewUnreadMail();
-        Logger2.AppLog(StringTable.bai(7003));
+        Global.WriteLog(StringTable.bai(7003));
         return templateString;
     }
 
     internal int MarkAsRead(MailXML mXml)
     {
         bool tmpResult = mail.SetMailReaded(mXml.Token);
-        Logger2.AppLog(StringTable.bai(6125));
+        Global.WriteLog(StringTable.bai(6125));
         if (!tmpResult)
         {
             return -1;
@@ -109,7 +110,7 @@ class MailWorker
     {
         int retCount;
         string retVal = mail.GetUnreadedMailsCount(out retCount);
-        Logger2.AppLog(StringTable.bai(6099) + retCount.ToString());
+        Global.WriteLog(StringTable.bai(6099) + retCount.ToString());
         return retVal;
     }
 }

@@ -1,4 +1,5 @@
 using System;
+using Alarm;
 using System.Collections.Generic;
 using System.IO;
 using System.Xml.Serialization;
@@ -17,7 +18,7 @@ internal static class MessageDispatcher
     static Dictionary<string, MailWorker> htProviders;
 
     static VoiceManFaxProv voiceman;
-    static PageServerClient Page_server;
+    static SMPPProv Page_server;
     static Stack<string> s_Email;
 
     static MessageDispatcher()
@@ -43,7 +44,7 @@ internal static class MessageDispatcher
         int mailTagIndex = e.IndexOf(StringTable.bai(8060));
         if (mailTagIndex > -1)
         {
-            Logger2.akb(StringTable.bai(7966));
+            Global.WriteLog(StringTable.bai(7966));
             xmlMail = new MailXML();
             XmlSerializer mailSerializer = new XmlSerializer(xmlMail.GetType());
             using (var objectXml = new StringReader(e))
@@ -53,8 +54,8 @@ internal static class MessageDispatcher
             int port = xmlMail.Port;
             // The port is passed by reference and may be adjusted by the resolver before the key
             // is built.
-            prov_idf = InstanceHolder094.bez(xmlMail.Server, PortResolver.bhx(ref port), xmlMail.User);
-            if (StringComparer.blr(prov_idf, StringTable.bai(7958)))
+            prov_idf = string.Concat(xmlMail.Server, port.ToString(), xmlMail.User);
+            if (string.Equals(prov_idf, StringTable.bai(7958)))
             {
                 prov_idf = xmlMail.ServerKey;
             }
@@ -67,54 +68,54 @@ internal static class MessageDispatcher
             {
                 provider = new MailWorker();
 
-                Logger2.akb(InstanceHolder114.bgn(StringTable.bai(7956), prov_idf));
+                Global.WriteLog(string.Format(StringTable.bai(7956), prov_idf));
 
                 // This check repeats the earlier lookup; with the shared static dictionary and no
                 // locking, concurrent calls are not coordinated.
                 if (!htProviders.ContainsKey(prov_idf))
                 {
-                    Logger2.akb(InstanceHolder114.bgn(StringTable.bai(7413), prov_idf));
+                    Global.WriteLog(string.Format(StringTable.bai(7413), prov_idf));
                     htProviders.Add(prov_idf, provider);
                 }
             }
 
-            if (StringComparer.blr(xmlMail.FKTName, StringTable.bai(7390)))
+            if (string.Equals(xmlMail.FKTName, StringTable.bai(7390)))
             {
                 provider.Enqueue(xmlMail);
                 // The enqueue reply code depends on the OldMailReturnCode setting; otherwise -1 is
                 // returned with the same text.
-                if (Logger2.aju.OldMailReturnCode)
+                if (Global.Cfg.OldMailReturnCode)
                 {
-                    return Logger2.akd(ArrayLookup.GetInt(90), StringTable.bai(7381));
+                    return Global.GetResponseXML(ArrayLookup.GetInt(90), StringTable.bai(7381));
                 }
 
-                return Logger2.akd(-1, StringTable.bai(7381));
+                return Global.GetResponseXML(-1, StringTable.bai(7381));
             }
 
-            if (StringComparer.blr(xmlMail.FKTName, StringTable.bai(7342)))
+            if (string.Equals(xmlMail.FKTName, StringTable.bai(7342)))
             {
-                return Logger2.akd(provider.ReceiveMail(xmlMail), "");
+                return Global.GetResponseXML(provider.ReceiveMail(xmlMail), "");
             }
 
-            if (StringComparer.blr(xmlMail.FKTName, StringTable.bai(7331)))
+            if (string.Equals(xmlMail.FKTName, StringTable.bai(7331)))
             {
                 string mailText = provider.GetUnreadMail(xmlMail);
                 // When no unread mail is found, only a -1 result is formatted, and mailText is
                 // still returned as it is.
                 if (string.IsNullOrEmpty(mailText))
                 {
-                    Logger2.akd(-1, StringTable.bai(7346));
+                    Global.GetResponseXML(-1, StringTable.bai(7346));
                 }
 
                 return mailText;
             }
 
-            if (StringComparer.blr(xmlMail.FKTName, StringTable.bai(7303)))
+            if (string.Equals(xmlMail.FKTName, StringTable.bai(7303)))
             {
-                return Logger2.akd(provider.MarkAsRead(xmlMail), "");
+                return Global.GetResponseXML(provider.MarkAsRead(xmlMail), "");
             }
 
-            if (StringComparer.blr(xmlMail.FKTName, StringTable.bai(7321)))
+            if (string.Equals(xmlMail.FKTName, StringTable.bai(7321)))
             {
                 return provider.GetUnreadCount(xmlMail);
             }
@@ -129,16 +130,16 @@ internal static class MessageDispatcher
             {
                 voiceman = new VoiceManFaxProv();
             }
-            // To is set on a fresh object and then replaced as a whole by deserialization, so the
-            // result is whatever the XML holds.
+            // The request is read first, then its own number gets the line access and the
+            // number correction.
             VoiceManFAX voiceManFax = new VoiceManFAX();
-            voiceManFax.To = Logger2.akh(voiceManFax);
-            voiceManFax.To = Logger2.ajx(voiceManFax.To);
             XmlSerializer voiceManSerializer = new XmlSerializer(voiceManFax.GetType());
             using (var objectXml = new StringReader(e))
             {
                 voiceManFax = voiceManSerializer.Deserialize(objectXml) as VoiceManFAX;
             }
+            voiceManFax.To = Global.CheckLineAccess(voiceManFax);
+            voiceManFax.To = Global.CorrectNumber(voiceManFax.To);
             voiceman.Add(voiceManFax);
             return "";
         }
@@ -151,7 +152,7 @@ internal static class MessageDispatcher
 
         if (Page_server == null)
         {
-            Page_server = new PageServerClient();
+            Page_server = new SMPPProv();
         }
 
         SMPPXML sMPPXML = new SMPPXML();
@@ -165,19 +166,19 @@ internal static class MessageDispatcher
                 sMPPXML = sMPPXMLSerializer.Deserialize(objectXml) as SMPPXML;
                 // Destination and source go through the same transform the fax path applies to To
                 // before being sent.
-                sMPPXML.Destination = Logger2.ajx(sMPPXML.Destination);
-                sMPPXML.Source = Logger2.ajx(sMPPXML.Source);
-                Page_server.avt(sMPPXML);
-                if (Page_server.avo)
+                sMPPXML.Destination = Global.CorrectNumber(sMPPXML.Destination);
+                sMPPXML.Source = Global.CorrectNumber(sMPPXML.Source);
+                Page_server.Add(sMPPXML);
+                if (Page_server.IsConnected)
                 {
                     int pageServerPort = sMPPXML.PageServerPort;
                     Guid guid = sMPPXML.GUID;
-                    Logger2.akg(pageServerPort, GuidStringifier.ccx(GuidFormatter.ccv(ref guid, StringTable.bai(7238))), StringTable.bai(7236), ArrayLookup.GetInt(3));
+                    Global.SendCallResultToPageServer(pageServerPort, guid.ToString(StringTable.bai(7238)).ToUpper(), StringTable.bai(7236), ArrayLookup.GetInt(3));
                 }
             }
             catch (Exception ex)
             {
-                Logger2.akc(StringTable.bai(7260), ex);
+                Global.WriteException(StringTable.bai(7260), ex);
                 return "";
             }
         }

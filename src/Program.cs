@@ -1,4 +1,5 @@
 using System;
+using Alarm;
 using System.Linq;
 using System.ServiceProcess;
 using System.Diagnostics;
@@ -38,14 +39,14 @@ static class Program
     /// </summary>
     static void Debug()
     {
-        Dispatcher provd = new Dispatcher();
-        Log.Write("DRADEFEN Provider Dispatcher Console (Debug)\n");
+        SocketDispatch provd = new SocketDispatch();
+        Global.WriteLog("DRADEFEN Provider Dispatcher Console (Debug)\n");
 
         EventLog.WriteEntry("DRADEFEN Provider Dispatcher", "Starting Processes");
 
         // The stop follows straight after construction with no wait, so a debug run exercises only
         // startup and shutdown.
-        provd.StopOpcServer();
+        provd.Stop();
 
         // The process always exits with code 0 once the stop call returns.
         Environment.Exit(0);

@@ -1,4 +1,5 @@
 using System;
+using Alarm;
 using System.Collections.Generic;
 using System.Net;
 using System.Net.Sockets;
@@ -33,7 +34,7 @@ internal class SmsPageRelay
     private bool m_PageControl;
     private bool m_UseGoIP;
     private bool m_UsePageSender;
-    private PageSender TCPsender;
+    private Portech.PORTechModem TCPsender;
 
     public SmsPageRelay(int sendDelay, bool pageControl, bool testMode)
     {
@@ -60,7 +61,7 @@ internal class SmsPageRelay
     {
         this.debug = new FileDebug(StringTable.bai(6645), StringTable.bai(6607));
         this.SMSSendDelay = sendDelay;
-        int timeout = Logger2.aju.SMSSendTimeout;
+        int timeout = Global.Cfg.SMSSendTimeout;
         if (timeout != 0 && timeout != ArrayLookup.GetInt(9))
         {
             this.SMSSendTimeout = timeout;
@@ -83,9 +84,9 @@ internal class SmsPageRelay
             this.debug.WriteLine(StringTable.bai(5755));
         }
         this.debug.WriteLine(string.Concat(StringTable.bai(5705), this.sListenIP, StringTable.bai(5712), this.SMSSendPort.ToString()));
-        this.debug.WriteLine(StringTable.bai(5678) + Logger2.aju.SMSCommandPort.ToString());
-        this.sControlPort = Logger2.aju.SMSCommandPort;
-        this.sSMSModemPassword = Logger2.aju.SMSPassword;
+        this.debug.WriteLine(StringTable.bai(5678) + Global.Cfg.SMSCommandPort.ToString());
+        this.sControlPort = Global.Cfg.SMSCommandPort;
+        this.sSMSModemPassword = Global.Cfg.SMSPassword;
         this.ListenForCommands(null);
     }
 
@@ -105,7 +106,7 @@ internal class SmsPageRelay
         }
         if (this.sendipt != null && this.sendipt.IsAlive)
         {
-            ls.bzr(this.sendipt);
+            this.sendipt.Abort();
             this.sendipt.Join(ArrayLookup.GetInt(82));
             Thread.Sleep(ArrayLookup.GetInt(86));
         }
@@ -171,7 +172,7 @@ internal class SmsPageRelay
             {
                 if (client.Available > 0)
                 {
-                    status = dp.bjx().GetString(client.Receive(ref remote));
+                    status = Encoding.ASCII.GetString(client.Receive(ref remote));
                     this.getSMSStatusQueue.Enqueue(status);
                 }
                 lock (this.SendSMSMsgQueueLock)
@@ -184,7 +185,7 @@ internal class SmsPageRelay
                         {
                             if (this.m_UsePageSender)
                             {
-                                this.TCPsender.adx(msg.Number, msg.Message, null);
+                                this.TCPsender.SendSMS(msg.Number, msg.Message, null);
                             }
                             else
                             {
@@ -195,7 +196,7 @@ internal class SmsPageRelay
                         {
                             if (this.m_UsePageSender)
                             {
-                                this.TCPsender.adx(msg.Number, msg.Message, null);
+                                this.TCPsender.SendSMS(msg.Number, msg.Message, null);
                             }
                             else
                             {
@@ -209,7 +210,7 @@ internal class SmsPageRelay
                     if (this.SendCmdMsgQueue.Count > 0)
                     {
                         string command = this.SendCmdMsgQueue.Dequeue();
-                        client.Client.Send(dp.bjx().GetBytes(command));
+                        client.Client.Send(Encoding.ASCII.GetBytes(command));
                         log.WriteLine(StringTable.bai(4179) + command);
                     }
                 }
@@ -235,7 +236,7 @@ internal class SmsPageRelay
                 byte[] data = client.Receive(ref remote);
                 if (data.Length != 0)
                 {
-                    string message = dp.bjx().GetString(data);
+                    string message = Encoding.ASCII.GetString(data);
                     log.WriteLine(StringTable.bai(3948) + message);
                     this.ParseIncomingMessage(message, ref log);
                 }
@@ -261,14 +262,14 @@ internal class SmsPageRelay
         {
             string value = parts[0].Substring(4);
             string reply = string.Format(StringTable.bai(3580), value, 0);
-            byte[] replyBytes = dp.bjx().GetBytes(reply);
+            byte[] replyBytes = Encoding.ASCII.GetBytes(reply);
             using (UdpClient client = new UdpClient())
             {
                 client.Client.SendTo(replyBytes, replyEndPoint);
             }
             log.WriteLine(StringTable.bai(3527) + reply);
         }
-        if (!en.blt(message, StringTable.bai(3545)))
+        if (!message.StartsWith(StringTable.bai(3545)))
         {
             return;
         }
@@ -278,10 +279,10 @@ internal class SmsPageRelay
         string id = message.Substring(ArrayLookup.GetInt(4), message.IndexOf(StringTable.bai(1687)) - ArrayLookup.GetInt(4));
         start = message.IndexOf(StringTable.bai(683), end);
         string text = message.Substring(start + 4);
-        SMSMessage msg = new SMSMessage(text, number, (ulong)mm.cbd(id), (SMSMessage.SMSMode)2);
+        SMSMessage msg = new SMSMessage(text, number, (ulong)Convert.ToInt64(id), (SMSMessage.SMSMode)2);
         log.WriteLine(string.Concat(new string[] { StringTable.bai(3504), number, StringTable.bai(3476), id, StringTable.bai(1771), text }));
         string ack = string.Format(StringTable.bai(1643), id);
-        byte[] ackBytes = dp.bjx().GetBytes(ack);
+        byte[] ackBytes = Encoding.ASCII.GetBytes(ack);
         using (UdpClient client = new UdpClient())
         {
             client.Client.SendTo(ackBytes, ackEndPoint);
@@ -295,7 +296,7 @@ internal class SmsPageRelay
 
     private void ListenForCommands(object obj)
     {
-        IPAddress address = IPAddress.Parse(Logger2.aju.SMSListenIP);
+        IPAddress address = IPAddress.Parse(Global.Cfg.SMSListenIP);
         this.m_listener = new TcpListener(address, this.sControlPort);
         try
         {
@@ -337,10 +338,10 @@ internal class SmsPageRelay
                     break;
                 }
                 this.debug.WriteHeader(StringTable.bai(1022));
-                ms.cbp();
-                string text = dp.bjx().GetString(buffer, 0, read);
+                Global.CheckTronState();
+                string text = Encoding.ASCII.GetString(buffer, 0, read);
                 string[] lines;
-                if (Logger2.aju.AllowCRLF)
+                if (Global.Cfg.AllowCRLF)
                 {
                     lines = new string[] { text };
                 }
@@ -353,13 +354,13 @@ internal class SmsPageRelay
                     string line = lines[i];
                     this.debug.WriteLine(StringTable.bai(977) + line);
                     byte[] reply;
-                    if (this.ProcessCommand(mt.cbr(line, new char[0])))
+                    if (this.ProcessCommand(line.Trim(new char[0])))
                     {
-                        reply = mu.cbt().GetBytes(StringTable.bai(944));
+                        reply = Encoding.ASCII.GetBytes(StringTable.bai(944));
                     }
                     else
                     {
-                        reply = mu.cbt().GetBytes(StringTable.bai(907));
+                        reply = Encoding.ASCII.GetBytes(StringTable.bai(907));
                     }
                     stream.Write(reply, 0, reply.Length);
                     stream.Flush();
@@ -407,11 +408,11 @@ internal class SmsPageRelay
                 {
                     return true;
                 }
-                this.TCPsender = new PageSender();
-                this.TCPsender.dea += new EventHandler<SmsEventArgs>(this.OnSenderStatus);
-                this.TCPsender.ddz += new EventHandler<SmsEventArgs>(this.OnSenderMessage);
-                this.TCPsender.adp(parts[1], parts[4], parts[3], ArrayLookup.GetInt(30));
-                this.TCPsender.ads();
+                this.TCPsender = new Portech.PORTechModem();
+                this.TCPsender.EvSMSSent += new EventHandler<Portech.SMS>(this.OnSenderStatus);
+                this.TCPsender.EvIncommingSMSEvent += new EventHandler<Portech.SMS>(this.OnSenderMessage);
+                this.TCPsender.SetupModem(parts[1], user: parts[4], pass: parts[3], port: ArrayLookup.GetInt(30));
+                this.TCPsender.Start();
                 return true;
             }
             this.SetPara(parts[1], port, parts[3]);
@@ -440,7 +441,7 @@ internal class SmsPageRelay
             }
             if (this.m_UsePageSender)
             {
-                this.TCPsender.adx(parts[2], text, parts[1]);
+                this.TCPsender.SendSMS(parts[2], text, parts[1]);
                 return true;
             }
             ulong extId = this.NextExtendedId();
@@ -455,18 +456,18 @@ internal class SmsPageRelay
         return true;
     }
 
-    private void OnSenderMessage(object sender, SmsEventArgs e)
+    private void OnSenderMessage(object sender, Portech.SMS e)
     {
-        SMSMessage msg = new SMSMessage(e.dec, e.deb, (ulong)mx.cbz(e.def), (SMSMessage.SMSMode)2);
+        SMSMessage msg = new SMSMessage(e.Message, e.Number, (ulong)Convert.ToInt64(e.Index), (SMSMessage.SMSMode)2);
         if (this.m_PageControl)
         {
             this.ForwardToPageControl(msg);
         }
     }
 
-    private void OnSenderStatus(object sender, SmsEventArgs e)
+    private void OnSenderStatus(object sender, Portech.SMS e)
     {
-        Logger2.akg(Logger2.aju.PageControlPort, e.dem, "", 0);
+        Global.SendCallResultToPageServer(Global.Cfg.PageControlPort, e.ExtendedID, "", 0);
     }
 
     private bool SendQuietSms(SMSMessage msg, ref UdpClient client, ref FileDebug log)
@@ -508,7 +509,7 @@ internal class SmsPageRelay
         }
         if (this.m_PageControl)
         {
-            Logger2.akg(Logger2.aju.PageControlPort, msg.ExtendedID, "", 0);
+            Global.SendCallResultToPageServer(Global.Cfg.PageControlPort, msg.ExtendedID, "", 0);
         }
         return true;
     }
@@ -534,19 +535,19 @@ internal class SmsPageRelay
         }
         if (this.m_PageControl && !statusSent)
         {
-            Logger2.akg(Logger2.aju.PageControlPort, msg.ExtendedID, StringTable.bai(16224), ArrayLookup.GetInt(89));
+            Global.SendCallResultToPageServer(Global.Cfg.PageControlPort, msg.ExtendedID, StringTable.bai(16224), ArrayLookup.GetInt(89));
         }
         return false;
     }
 
     private string SendModemCommand(string command, UdpClient client, IPEndPoint endPoint, ref FileDebug log, string expected, SMSMessage msg, ref bool statusSent)
     {
-        byte[] data = dp.bjx().GetBytes(command);
+        byte[] data = Encoding.ASCII.GetBytes(command);
         char[] trimChars = new char[] { (char)ArrayLookup.GetInt(20), (char)ArrayLookup.GetInt(7), '\0' };
-        log.WriteLine(StringTable.bai(16164) + dm.bjt(command, trimChars));
+        log.WriteLine(StringTable.bai(16164) + command.Trim(trimChars));
         client.Send(data, data.Length);
         DateTime start = DateTime.Now;
-        DateTime deadline = dr.bkb(ref start, this.SMSSendTimeout);
+        DateTime deadline = start.AddMilliseconds(this.SMSSendTimeout);
         string reply = "";
         while (DateTime.Now < deadline)
         {
@@ -556,18 +557,18 @@ internal class SmsPageRelay
                 continue;
             }
             byte[] received = client.Receive(ref endPoint);
-            reply = dp.bjx().GetString(received);
-            log.WriteLine(StringTable.bai(16143) + dm.bjt(reply, trimChars));
+            reply = Encoding.ASCII.GetString(received);
+            log.WriteLine(StringTable.bai(16143) + reply.Trim(trimChars));
             if (reply.IndexOf(expected) > -1)
             {
                 break;
             }
-            if (en.blt(reply, StringTable.bai(16181)))
+            if (reply.StartsWith(StringTable.bai(16181)))
             {
                 statusSent = true;
                 if (this.m_PageControl)
                 {
-                    Logger2.akg(Logger2.aju.PageControlPort, msg.ExtendedID, reply, ArrayLookup.GetInt(89));
+                    Global.SendCallResultToPageServer(Global.Cfg.PageControlPort, msg.ExtendedID, reply, ArrayLookup.GetInt(89));
                 }
                 return "";
             }
@@ -601,9 +602,9 @@ internal class SmsPageRelay
             sb.Append(string.Concat(StringTable.bai(15775), msg.Message, StringTable.bai(15768)));
         }
         sb.Append(StringTable.bai(15760));
-        TcpClient client = new TcpClient(StringTable.bai(15716), Logger2.aju.PageControlPort);
+        TcpClient client = new TcpClient(StringTable.bai(15716), Global.Cfg.PageControlPort);
         Thread.Sleep(ArrayLookup.GetInt(82));
-        this.debug.WriteLine(string.Concat(StringTable.bai(15738), Logger2.aju.PageControlPort.ToString(), StringTable.bai(15729), sb.ToString()));
+        this.debug.WriteLine(string.Concat(StringTable.bai(15738), Global.Cfg.PageControlPort.ToString(), StringTable.bai(15729), sb.ToString()));
         try
         {
             client.Client.Send(Encoding.GetEncoding(ArrayLookup.GetInt(79)).GetBytes(sb.ToString()));

@@ -1,4 +1,5 @@
 using System;
+using Alarm;
 using System.IO;
 using System.Net;
 using System.Text;
@@ -37,7 +38,7 @@ static class WebHelper
         try
         {
             _URL = UnescapeText(_URL);
-            Logger2.AppLog(StringTable.bai(4910) + _URL);
+            Global.WriteLog(StringTable.bai(4910) + _URL);
             WebRequest objRequest = WebRequest.Create(new Uri(_URL, true));
             objRequest.Timeout = ArrayLookup.GetInt(100);
             using (WebResponse objResponse = objRequest.GetResponse())
@@ -48,22 +49,22 @@ static class WebHelper
                 string strTemp = System.Text.ASCIIEncoding.ASCII.GetString(buffer, 0, n);
                 if (strTemp.IndexOf(StringTable.bai(4918)) > -1)
                 {
-                    Logger2.AppLog(StringTable.bai(4864) + _URL);
-                    Logger2.AppLog(StringTable.bai(4873) + strTemp);
+                    Global.WriteLog(StringTable.bai(4864) + _URL);
+                    Global.WriteLog(StringTable.bai(4873) + strTemp);
                     ret = true;
                 }
                 else
                 {
-                    Logger2.AppLog(StringTable.bai(4332) + strTemp);
-                    Logger2.AppLog(StringTable.bai(4342));
+                    Global.WriteLog(StringTable.bai(4332) + strTemp);
+                    Global.WriteLog(StringTable.bai(4342));
                     ret = false;
                 }
             }
         }
         catch (Exception ex)
         {
-            Logger2.AppLog(StringTable.bai(4271), ex);
-            Logger2.AppLog(StringTable.bai(4256) + _URL);
+            Global.WriteException(StringTable.bai(4271), ex);
+            Global.WriteLog(StringTable.bai(4256) + _URL);
             ret = false;
         }
 
@@ -78,13 +79,13 @@ static class WebHelper
             string escapedSubject = EscapeValue(subject);
             Alarm.DBManager dbManager = new Alarm.DBManager(StringTable.bai(3854) + server, ArrayLookup.GetInt(73), false);
             cmd = string.Format(StringTable.bai(3847), EscapeValue(senderMail), escapedSubject, EscapeValue(body), "", EscapeValue(attachmentFile), ArrayLookup.GetInt(15), ArrayLookup.GetInt(15), StringTable.bai(3552));
-            Logger2.AppLog(StringTable.bai(4247) + cmd);
+            Global.WriteLog(StringTable.bai(4247) + cmd);
             dbManager.ExecuteScalar(cmd);
             return true;
         }
         catch (Exception ex)
         {
-            Logger2.AppLog(StringTable.bai(1679), ex);
+            Global.WriteException(StringTable.bai(1679), ex);
             return false;
         }
     }

@@ -59,7 +59,7 @@ namespace Alarm
                    "Uid={2};" +
                    "Pwd={3};" +
                    "default command timeout=60;" +
-                   "Connect Timeout=60;", Logger2.aju.VMDBServer, Logger2.aju.VMDBName, Logger2.aju.VMDBUser, Logger2.aju.VMDBPass);
+                   "Connect Timeout=60;", Global.Cfg.VMDBServer, Global.Cfg.VMDBName, Global.Cfg.VMDBUser, Global.Cfg.VMDBPass);
             }
             else
             {
@@ -69,7 +69,7 @@ namespace Alarm
                    "Uid={2};" +
                    "Pwd={3};" +
                    "default command timeout=60;" +
-                   "Connect Timeout=60;", Logger2.aju.DBServer, Logger2.aju.DBName, Logger2.aju.DBUser, Logger2.aju.DBPass);
+                   "Connect Timeout=60;", Global.Cfg.DBServer, Global.Cfg.DBName, Global.Cfg.DBUser, Global.Cfg.DBPass);
             }
 
             m_Connection = new MySqlConnection(DSN);

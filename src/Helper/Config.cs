@@ -52,6 +52,7 @@ namespace Helper
     /// Filled with 4567 by ImportFromFile when the loaded value is 0.
     /// </summary>
     private int _PageControlPort;
+    private string _PageControlUser;
     private bool _ForceFAXToMail;
 
     private string _StaticMailServer;
@@ -368,6 +369,18 @@ namespace Helper
       }
     }
 
+    public string PageControlUser
+    {
+      get
+      {
+        return _PageControlUser;
+      }
+      set
+      {
+        _PageControlUser = value;
+      }
+    }
+
     public bool ForceFAXToMail
     {
       get
@@ -533,7 +546,7 @@ namespace Helper
     }
 
     /// <summary>
-    /// Builds and returns a fresh Config from ProviderDispatcher.xml in the program's startup
+    /// Builds and returns a fresh Config from ProviderDispatcher.xml in the program's base
     /// folder; the instance it is called on is left unchanged. Returns null on any failure: a
     /// missing or locked file, malformed XML, or a root that does not map to Config.
     /// </summary>
@@ -543,9 +556,9 @@ namespace Helper
       {
         Config newConfig = new Config();
         XmlSerializer ConfigSer = new XmlSerializer(newConfig.GetType());
-        // The path depends on Application.StartupPath, so the file is looked up beside the
-        // executable, not in the current working directory.
-        StreamReader reader = new StreamReader(Application.StartupPath + "\\ProviderDispatcher.xml");
+        // The path depends on the application's base folder, so the file is looked up beside the
+        // executable (also under mono-service), not in the current working directory.
+        StreamReader reader = new StreamReader(AppDomain.CurrentDomain.BaseDirectory + "\\ProviderDispatcher.xml");
         // If the cast yields null, the next line throws and the catch turns it into a null result.
         newConfig = ConfigSer.Deserialize(reader) as Config;
         // A missing PageControlPort element leaves the int at 0, so 0 is read as "not set" and

@@ -27,6 +27,12 @@ namespace Helper
     ItemCreated,
     ItemDeleted,
     ItemPasted,
-    RefreshAllItems
+    RefreshAllItems,
+    Yes,
+    wsChangeMembers,
+    wsChangeNames,
+    wsChangeData,
+    wsChangeAll,
+    wsChangeStructure
   }
 }

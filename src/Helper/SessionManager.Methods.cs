@@ -1,5 +1,6 @@
 using CfgManagerLib;
 using System;
+using Alarm;
 using System.Collections.Generic;
 using System.Threading;
 
@@ -149,14 +150,14 @@ namespace Helper
                     _sessions[uuid] = cs;
                     if (string.IsNullOrWhiteSpace(_lastUser))
                     {
-                        _lastUser = Logger2.aju.PageControlUser;
+                        _lastUser = Global.Cfg.PageControlUser;
                         _lastPw = Strs.notsec;
                     }
                     cv = ReAct(cs);
                 }
                 catch (Exception ex)
                 {
-                    Logger2.ake(ex, Strs.ProductName+Strs.ViewCtrl);
+                    Global.LogException(ex, Strs.ProductName+Strs.ViewCtrl);
                     cv = null;
                 }
             }
@@ -169,7 +170,7 @@ namespace Helper
                 catch (Exception ex)
                 {
                     try { 
-                        Logger2.ake(ex, Strs.ProductName + Strs.errsCvC);
+                        Global.LogException(ex, Strs.ProductName + Strs.errsCvC);
                         if(cs.View.ValidateUser(_lastUser, _lastPw) == 1)
                             cv = cs.View;
                         else
@@ -178,7 +179,7 @@ namespace Helper
                     catch(Exception ex2)
                     {
 
-                        Logger2.ake(ex2, Strs.errsCvR);
+                        Global.LogException(ex2, Strs.errsCvR);
                         ConfigurationViewClass con = new ConfigurationViewClass();
                         cs.View = con;
                         if (con == null)
@@ -443,7 +444,7 @@ namespace Helper
                 }
                 catch (Exception ex)
                 {
-                    Logger2.ake(ex, Strs.noit);
+                    Global.LogException(ex, Strs.noit);
                     ReAct(cfgSession);
                     ConfigurationItem fromPath = GetItem(uuid, cfgSession.SelectedFullName);
                     fromPath.GetID();
@@ -552,9 +553,9 @@ namespace Helper
             CfgSession session = new CfgSession(time.AddMinutes(ArrayLookup.GetDouble(10)));
             session.View.ValidateUser(Strs.edit, Strs.dta);
             ConfigurationItem fromPath = session.View.GetItemFromPath(path);
-            if (fromPath != null && fromPath.Value != Logger2.aju.PageControlPort.ToString())
+            if (fromPath != null && fromPath.Value != Global.Cfg.PageControlPort.ToString())
             {
-                fromPath.Value = Logger2.aju.PageControlPort.ToString();
+                fromPath.Value = Global.Cfg.PageControlPort.ToString();
                 return true;
             }
             return false;

@@ -1,5 +1,6 @@
 using CfgManagerLib;
 using System;
+using Alarm;
 using System.Collections.Generic;
 using System.Threading;
 using System.Timers;
@@ -32,7 +33,7 @@ namespace Helper
             }
             catch (Exception ex)
             {
-                Logger2.ake(ex, Strs.dmViewCtrl);
+                Global.LogException(ex, Strs.dmViewCtrl);
             }
         }
 
@@ -322,7 +323,7 @@ namespace Helper
             }
             catch (Exception ex)
             {
-                Logger2.ake(ex, Strs.IllegalArgumentExceptionText);
+                Global.LogException(ex, Strs.IllegalArgumentExceptionText);
                 throw;
             }
         }

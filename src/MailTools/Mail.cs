@@ -7,6 +7,7 @@ using CfgManagerLib;
 using Helper;
 using ProviderDispatcher;
 using System;
+using Alarm;
 using System.Collections.Generic;
 using System.ComponentModel;
 using System.IO;
@@ -33,14 +34,14 @@ namespace MailTools
 				// The notification file is placed in the directory that holds this assembly.
 				path = path.Substring(0, path.LastIndexOf(StringTable.bai(4743)));
 				this.notificationFile = Path.Combine(path, StringTable.bai(4625));
-				PipeClient.SendToPipe(StringTable.bai(5110));
+				Tron.WriteToTron(StringTable.bai(5110));
 				this.messages = new Dictionary<string, MailMsg>();
 				this.syncRoot = new object();
-				ww.cvp(StringTable.bai(5064));
+				Tron.WriteToTron(StringTable.bai(5064));
 			}
 			catch (Exception ex)
 			{
-				PipeClient.SendToPipe(StringTable.bai(5053));
+				Tron.WriteToTron(StringTable.bai(5053));
 				this.ReportException(ex);
 			}
 		}
@@ -105,11 +106,11 @@ namespace MailTools
 					smtpServer.Port = port;
 					authMethods = this.smtp.GetSupportedAuthMethods();
 					smtpServer.AuthMethods = Mail.ResolveAuthMethod(authMode, authMethods);
-					InstanceHolder004.cwt(smtpServer, ArrayLookup.GetInt(8));
+					smtpServer.MaxSendPerSession = ArrayLookup.GetInt(8);
 					if (NoChunking)
 					{
 						smtpServer.SmtpOptions = ExtendedSmtpOptions.NoChunking;
-						PipeClient.SendToPipe(StringTable.bai(5015));
+						Tron.WriteToTron(StringTable.bai(5015));
 					}
 					if (sslmode == 1)
 					{
@@ -150,12 +151,12 @@ namespace MailTools
 							}
 							else
 							{
-								PipeClient.SendToPipe(string.Concat(StringTable.bai(4982), file, StringTable.bai(4954)));
+								Tron.WriteToTron(string.Concat(StringTable.bai(4982), file, StringTable.bai(4954)));
 							}
 						}
 					}
-					PipeClient.SendToPipe(string.Concat(StringTable.bai(4147), user));
-					new MailMsg(this.smtp.Message, MailMsg.Mailtype.OUTGOING);
+					Tron.WriteToTron(string.Concat(StringTable.bai(4147), user));
+					new MailMsg(this.smtp.Message, MailMsg.Mailtype.smtp);
 					this.LogSmtpSettings(this.smtp, token, user);
 					// With a queue the connection is opened up front and left open after the send.
 					// With inQueue == 0 it is closed after a successful send.
@@ -180,7 +181,7 @@ namespace MailTools
 							mailMsg.HasError = false;
 							mailMsg.SentTime = DateTime.Now;
 						}
-						PipeClient.SendToPipe(string.Concat(StringTable.bai(4500), token));
+						Tron.WriteToTron(string.Concat(StringTable.bai(4500), token));
 						if (inQueue == 0 && this.smtp.IsConnected)
 						{
 							this.smtp.Disconnect();
@@ -194,13 +195,13 @@ namespace MailTools
 				}
 				else
 				{
-					PipeClient.SendToPipe(StringTable.bai(4478));
+					Tron.WriteToTron(StringTable.bai(4478));
 					result = ArrayLookup.GetInt(33);
 				}
 			}
 			catch (MailBeeCertificateValidationException ex)
 			{
-				Logger2.akb(string.Concat(StringTable.bai(4388), Environment.NewLine, ex.ToString()));
+				Global.WriteLog(string.Concat(StringTable.bai(4388), Environment.NewLine, ex.ToString()));
 				string flagNames = string.Empty;
 				CertificateValidationFlags remaining = ex.Status;
 				int mask = 1;
@@ -221,7 +222,7 @@ namespace MailTools
 					}
 					mask = mask << 1;
 				}
-				PipeClient.SendToPipe(string.Concat(StringTable.bai(3710), flagNames));
+				Tron.WriteToTron(string.Concat(StringTable.bai(3710), flagNames));
 				// The page server is notified at most once per call. If it was already told the
 				// send result, the exception is not reported a second time.
 				if (!reported)
@@ -262,19 +263,19 @@ namespace MailTools
 
 		private bool NotifyPageServer(MailXML mb, int status)
 		{
-			PipeClient.SendToPipe(string.Concat(StringTable.bai(3446), status.ToString()));
+			Tron.WriteToTron(string.Concat(StringTable.bai(3446), status.ToString()));
 			// An empty page server port is filled from the configured page control port and stays
 			// stored on mb for later calls.
 			if (string.IsNullOrEmpty(mb.PageServerPort))
 			{
-				mb.PageServerPort = Logger2.aju.PageControlPort.ToString();
+				mb.PageServerPort = Global.Cfg.PageControlPort.ToString();
 			}
 			else
 			{
-				PipeClient.SendToPipe(string.Concat(StringTable.bai(3391), mb.PageServerPort));
+				Tron.WriteToTron(string.Concat(StringTable.bai(3391), mb.PageServerPort));
 			}
 			Guid guid = mb.GUID;
-			PipeClient.SendToPipe(string.Concat(StringTable.bai(3352), GuidStringifier.ccx(guid.ToString(StringTable.bai(2797)))));
+			Tron.WriteToTron(string.Concat(StringTable.bai(3352), guid.ToString(StringTable.bai(2797)).ToUpper()));
 			if (mb.PageServerPort.Length > 0)
 			{
 				// int.Parse throws on a non-numeric port; callers run this inside their own try
@@ -283,17 +284,17 @@ namespace MailTools
 				guid = mb.GUID;
 				if (status == 0)
 				{
-					Logger2.akg(pagePort, GuidStringifier.ccx(guid.ToString(StringTable.bai(2797))), "", status);
+					Global.SendCallResultToPageServer(pagePort, guid.ToString(StringTable.bai(2797)).ToUpper(), "", status);
 				}
 				else
 				{
 					// Any non-zero status is reported to the page server as a single failure code.
-					Logger2.akg(pagePort, GuidStringifier.ccx(guid.ToString(StringTable.bai(2797))), "", ArrayLookup.GetInt(89));
+					Global.SendCallResultToPageServer(pagePort, guid.ToString(StringTable.bai(2797)).ToUpper(), "", ArrayLookup.GetInt(89));
 				}
 			}
 			else
 			{
-				Logger2.akb(string.Concat(StringTable.bai(2811), status.ToString()));
+				Global.WriteLog(string.Concat(StringTable.bai(2811), status.ToString()));
 			}
 			// Always returns true once reached, which is what marks the result as reported.
 			return true;
@@ -308,7 +309,7 @@ namespace MailTools
 			{
 				return (AuthenticationMethods)ArrayLookup.GetInt(12);
 			}
-			PipeClient.SendToPipe(string.Concat(StringTable.bai(1651), authMode));
+			Tron.WriteToTron(string.Concat(StringTable.bai(1651), authMode));
 			if (authMode == StringTable.bai(701))
 			{
 				method = AuthenticationMethods.None;
@@ -357,7 +358,7 @@ namespace MailTools
 				if (AttForward)
 				{
 					rules = this.LoadAttForwardRules();
-					InstanceHolder104.bft(ArrayLookup.GetInt(7));
+					System.Threading.Thread.Sleep(ArrayLookup.GetInt(7));
 				}
 				if (this.pop3 == null)
 				{
@@ -387,7 +388,7 @@ namespace MailTools
 				// Connection or login failure returns 0, the same value as a successful poll.
 				if (!this.pop3.Connect(server, port))
 				{
-					PipeClient.SendToPipe(StringTable.bai(931));
+					Tron.WriteToTron(StringTable.bai(931));
 					return 0;
 				}
 				AuthenticationMethods methods = this.pop3.GetSupportedAuthMethods();
@@ -415,7 +416,7 @@ namespace MailTools
 					foreach (MailMessage message in newMessages)
 					{
 						Mail.LogReceivedMessage(message);
-						MailMsg mailMsg = new MailMsg(message, MailMsg.Mailtype.INCOMING);
+						MailMsg mailMsg = new MailMsg(message, MailMsg.Mailtype.pop3);
 						// The key is the server UID. Add throws on a key already present, which
 						// lands in the catch, discards the POP3 client and returns -1.
 						this.messages.Add(Convert.ToString(message.UidOnServer), mailMsg);
@@ -447,7 +448,7 @@ namespace MailTools
 									}
 									if (matches)
 									{
-										PipeClient.SendToPipe(string.Concat(StringTable.bai(548), attachment.Name, StringTable.bai(562)));
+										Tron.WriteToTron(string.Concat(StringTable.bai(548), attachment.Name, StringTable.bai(562)));
 										string target = Path.Combine(rule.share, rule.subpath);
 										if (Directory.Exists(target))
 										{
@@ -462,30 +463,30 @@ namespace MailTools
 											if (fileName.Length > 0 && Mail.IsInsideFolder(target, file))
 											{
 												target = file;
-												PipeClient.SendToPipe(string.Concat(StringTable.bai(517), target));
+												Tron.WriteToTron(string.Concat(StringTable.bai(517), target));
 												attachment.Save(target, true);
 											}
 											else
 											{
-												PipeClient.SendToPipe(string.Concat(StringTable.bai(548), attachment.Name, StringTable.bai(1010)));
+												Tron.WriteToTron(string.Concat(StringTable.bai(548), attachment.Name, StringTable.bai(1010)));
 											}
 										}
 										else
 										{
-											PipeClient.SendToPipe(string.Concat(StringTable.bai(529), target));
+											Tron.WriteToTron(string.Concat(StringTable.bai(529), target));
 										}
 									}
 									else
 									{
-										PipeClient.SendToPipe(string.Concat(StringTable.bai(548), attachment.Name, StringTable.bai(1010)));
+										Tron.WriteToTron(string.Concat(StringTable.bai(548), attachment.Name, StringTable.bai(1010)));
 									}
 								}
 							}
 						}
 						if (delMail == 1)
 						{
-							PipeClient.SendToPipe(string.Concat(StringTable.bai(990), message.Subject));
-							PipeClient.SendToPipe(string.Concat(StringTable.bai(990), message.IndexOnServer.ToString()));
+							Tron.WriteToTron(string.Concat(StringTable.bai(990), message.Subject));
+							Tron.WriteToTron(string.Concat(StringTable.bai(990), message.IndexOnServer.ToString()));
 							// A deleted message's UID is also removed from knownUids, so the set
 							// tracks only what remains on the server.
 							this.pop3.DeleteMessage(message.IndexOnServer);
@@ -507,7 +508,7 @@ namespace MailTools
 					this.pop3.Dispose();
 				}
 				this.pop3 = null;
-				NotificationSender.SendNotification(ex.ToString(), this.notificationFile);
+				TronHelper.WriteToFile(ex.ToString(), this.notificationFile);
 				result = -1;
 			}
 			finally
@@ -534,16 +535,16 @@ namespace MailTools
 
 		private static void LogReceivedMessage(MailMessage message)
 		{
-			PipeClient.SendToPipe(string.Concat(StringTable.bai(330), message.IndexOnServer.ToString()));
-			PipeClient.SendToPipe(string.Concat(StringTable.bai(299), message.Subject));
-			PipeClient.SendToPipe(string.Concat(StringTable.bai(346), message.BodyPlainText));
+			Tron.WriteToTron(string.Concat(StringTable.bai(330), message.IndexOnServer.ToString()));
+			Tron.WriteToTron(string.Concat(StringTable.bai(299), message.Subject));
+			Tron.WriteToTron(string.Concat(StringTable.bai(346), message.BodyPlainText));
 		}
 
 		private void FlushLog(Logger log)
 		{
 			if (log != null)
 			{
-				PipeClient.SendToPipe(log.GetMemoryLog());
+				Tron.WriteToTron(log.GetMemoryLog());
 				log.ClearMemoryLog();
 			}
 		}
@@ -551,12 +552,12 @@ namespace MailTools
 		private List<MailMessage> FetchNewMessages(HashSet<string> uids)
 		{
 			List<MailMessage> list = new List<MailMessage>();
-			PipeClient.SendToPipe(StringTable.bai(259));
+			Tron.WriteToTron(StringTable.bai(259));
 			foreach (string uid in uids)
 			{
 				if (!this.knownUids.Contains(uid))
 				{
-					PipeClient.SendToPipe(StringTable.bai(272));
+					Tron.WriteToTron(StringTable.bai(272));
 					int index = this.pop3.GetMessageIndexFromUid(uid);
 					MailMessage message = this.pop3.DownloadEntireMessage(index);
 					// Every newly downloaded message raises the unread count; SetMailReaded lowers
@@ -567,7 +568,7 @@ namespace MailTools
 			}
 			if (list.Count == 0)
 			{
-				PipeClient.SendToPipe(StringTable.bai(16097));
+				Tron.WriteToTron(StringTable.bai(16097));
 				return null;
 			}
 			// The known set becomes the server's current UID list, so UIDs that vanished from the
@@ -595,7 +596,7 @@ namespace MailTools
 					attributes[6] = new XAttribute(StringTable.bai(15085), entry.Value.mailmessage.From.ToString());
 					content[0] = new XElement(StringTable.bai(16087), attributes);
 					string result = new XDocument(content).ToString();
-					PipeClient.SendToPipe(string.Concat(StringTable.bai(15080), entry.Key));
+					Tron.WriteToTron(string.Concat(StringTable.bai(15080), entry.Key));
 					return result;
 				}
 			}
@@ -605,7 +606,7 @@ namespace MailTools
 
 		public string GetUnreadedMailsCount(out int unreaded)
 		{
-			PipeClient.SendToPipe(string.Concat(StringTable.bai(15054), this.unreadCount.ToString()));
+			Tron.WriteToTron(string.Concat(StringTable.bai(15054), this.unreadCount.ToString()));
 			object[] content = new object[1];
 			object[] attributes = new object[3];
 			attributes[0] = new XAttribute(StringTable.bai(15035), 0);
@@ -624,7 +625,7 @@ namespace MailTools
 			bool result;
 			try
 			{
-				PipeClient.SendToPipe(string.Concat(StringTable.bai(14862), token));
+				Tron.WriteToTron(string.Concat(StringTable.bai(14862), token));
 				this.messages.TryGetValue(token, out mailMsg);
 				if (mailMsg == null)
 				{
@@ -639,7 +640,7 @@ namespace MailTools
 					{
 						this.unreadCount -= 1;
 					}
-					PipeClient.SendToPipe(string.Concat(StringTable.bai(15330), token, StringTable.bai(15240), this.unreadCount.ToString()));
+					Tron.WriteToTron(string.Concat(StringTable.bai(15330), token, StringTable.bai(15240), this.unreadCount.ToString()));
 					// Marking a message read also removes it, so later lookups by this token
 					// return false, null or DateTime.MinValue.
 					this.messages.Remove(token);
@@ -727,7 +728,7 @@ namespace MailTools
 				StringTable.bai(14543),
 				client.Message.To.AsString
 			});
-			PipeClient.SendToPipe(line);
+			Tron.WriteToTron(line);
 			if (client.SmtpServers.Count > 0)
 			{
 				SmtpServer smtpServer = client.SmtpServers[0];
@@ -740,7 +741,7 @@ namespace MailTools
 				parts[5] = account;
 				parts[6] = StringTable.bai(14545);
 				parts[7] = smtpServer.Timeout.ToString();
-				PipeClient.SendToPipe(string.Concat(parts));
+				Tron.WriteToTron(string.Concat(parts));
 			}
 		}
 
@@ -753,13 +754,13 @@ namespace MailTools
 			parts[3] = ex.Message;
 			parts[4] = StringTable.bai(14495);
 			parts[5] = ex.GetBaseException().Message;
-			PipeClient.SendToPipe(string.Concat(parts));
-			PipeClient.SendToPipe(string.Concat(StringTable.bai(14841), ex.ToString()));
+			Tron.WriteToTron(string.Concat(parts));
+			Tron.WriteToTron(string.Concat(StringTable.bai(14841), ex.ToString()));
 		}
 
 		private void ReportException(Exception e)
 		{
-			PipeClient.SendToPipe(string.Concat(StringTable.bai(14806), e.ToString()));
+			Tron.WriteToTron(string.Concat(StringTable.bai(14806), e.ToString()));
 		}
 
 		private void OnSendCompleted(AsyncCompletedEventArgs e, MailMsg mailMsg)
@@ -772,7 +773,7 @@ namespace MailTools
 			parts[3] = mailMsg.IsSent.ToString();
 			parts[4] = StringTable.bai(14686);
 			parts[5] = mailMsg.SentTime.ToString();
-			PipeClient.SendToPipe(string.Concat(parts));
+			Tron.WriteToTron(string.Concat(parts));
 			if (e.Error != null)
 			{
 				string[] errorParts = new string[6];
@@ -782,8 +783,8 @@ namespace MailTools
 				errorParts[3] = e.Error.Message;
 				errorParts[4] = StringTable.bai(14600);
 				errorParts[5] = e.Error.GetBaseException().Message;
-				PipeClient.SendToPipe(string.Concat(errorParts));
-				PipeClient.SendToPipe(string.Concat(StringTable.bai(14037), e.Error.ToString()));
+				Tron.WriteToTron(string.Concat(errorParts));
+				Tron.WriteToTron(string.Concat(StringTable.bai(14037), e.Error.ToString()));
 			}
 		}
 
@@ -798,21 +799,21 @@ namespace MailTools
 				for (int index = 0; index < items.Count; index++)
 				{
 					ConfigurationItem item = items[index];
-					if (InstanceHolder092.ddn(item) == StringTable.bai(13862))
+					if (item.GetName() == StringTable.bai(13862))
 					{
 						// Extensions and share come from the parent item and are copied into every
 						// rule built from its matching child entries.
-						string extensions = pq.chh(qg.cil(item)[StringTable.bai(13883)]);
+						string extensions = item.Properties[StringTable.bai(13883)].Value;
 						int entryIndex = 0;
-						ConfigurationItems entries = (ConfigurationItems)session.GetItem(sessionId, string.Concat(ui.cqn(item), StringTable.bai(13837)));
-						string share = pq.chh(qg.cil(item)[StringTable.bai(13825)]);
+						ConfigurationItems entries = (ConfigurationItems)session.GetItem(sessionId, string.Concat(item.GetFullPath(), StringTable.bai(13837)));
+						string share = item.Properties[StringTable.bai(13825)].Value;
 						for (; entryIndex < entries.Count; entryIndex++)
 						{
 							ConfigurationItem entry = entries[entryIndex];
-							if (pq.chh(qg.cil(entry)[StringTable.bai(13845)]) == StringTable.bai(14318))
+							if (entry.Properties[StringTable.bai(13845)].Value == StringTable.bai(14318))
 							{
-								string subfilter = pq.chh(qg.cil(entry)[StringTable.bai(14316)]);
-								string subpath = pq.chh(qg.cil(entry)[StringTable.bai(14326)]);
+								string subfilter = entry.Properties[StringTable.bai(14316)].Value;
+								string subpath = entry.Properties[StringTable.bai(14326)].Value;
 								AttForwardRule rule = new AttForwardRule();
 								rule.subfilter = subfilter;
 								rule.subpath = subpath;

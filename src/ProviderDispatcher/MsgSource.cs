@@ -1,4 +1,5 @@
 using System;
+using Alarm;
 using CfgManagerLib;
 
 namespace ProviderDispatcher
@@ -239,29 +240,28 @@ namespace ProviderDispatcher
             // source compares nulls.
             if (item == null)
                 return;
-            DataID = qk.cit(item);
+            DataID = item.GetID();
 
-            Script = pq.chh(qh.cin(qg.cil(item), StringTable.bai(6983)));
-            Text = pq.chh(qh.cin(qg.cil(item), StringTable.bai(6976)));
-            Name = pq.chh(item);
-            Description = pq.chh(qh.cin(qg.cil(item), StringTable.bai(6945)));
+            Script = item.Properties[StringTable.bai(6983)].Value;
+            Text = item.Properties[StringTable.bai(6976)].Value;
+            Name = item.Value;
+            Description = item.Properties[StringTable.bai(6945)].Value;
             // Active, OnChange and SendOK are each true only when the configured text matches the
             // same fixed string, so a missing or differently spelled value reads as false.
-            Active = global::StringComparer.blr(pq.chh(qh.cin(qg.cil(item), StringTable.bai(6969))), StringTable.bai(6372));
-            OnChange = global::StringComparer.blr(pq.chh(qh.cin(qg.cil(item), StringTable.bai(6387))), StringTable.bai(6372));
-            SendOK = global::StringComparer.blr(pq.chh(qh.cin(qg.cil(item), StringTable.bai(6346))), StringTable.bai(6372));
-            PrepareScript = pq.chh(qh.cin(qg.cil(item), StringTable.bai(6354)));
+            Active = string.Equals(item.Properties[StringTable.bai(6969)].Value, StringTable.bai(6372));
+            OnChange = string.Equals(item.Properties[StringTable.bai(6387)].Value, StringTable.bai(6372));
+            SendOK = string.Equals(item.Properties[StringTable.bai(6346)].Value, StringTable.bai(6372));
+            PrepareScript = item.Properties[StringTable.bai(6354)].Value;
             IsExecuting = false;
-            Prio = pv.chr(qh.cin(qg.cil(item), StringTable.bai(6335)));
+            Prio = Convert.ToInt32(item.Properties[StringTable.bai(6335)].Value);
             // The interval text has one character replaced by another before it is parsed, so the
             // configured value may use either form.
-            Intervall = qs.cjj(qr.cjh(pa.cgb(pq.chh(qh.cin(qg.cil(item), StringTable.bai(6322))),
-                (char)ArrayLookup.GetInt(105), (char)ArrayLookup.GetInt(35))));
+            Intervall = double.Parse(item.Properties[StringTable.bai(6322)].Value.Replace((char)ArrayLookup.GetInt(105), (char)ArrayLookup.GetInt(35)).Trim(), System.Globalization.CultureInfo.InvariantCulture);
             ThreadID = ArrayLookup.GetInt(9);
             // MinValue marks a source whose configuration has not been read yet. IsDeleted tests
             // this time against the current time before it measures any age.
             LastConfigRead = DateTime.MinValue;
-            Target = pq.chh(qh.cin(qg.cil(item), StringTable.bai(6211)));
+            Target = item.Properties[StringTable.bai(6211)].Value;
             Aborting = false;
         }
 
@@ -274,21 +274,21 @@ namespace ProviderDispatcher
         {
             // When the current time and LastConfigRead fail this test, the source is never
             // reported deleted, whatever cfgIntervall is.
-            if (!qt.cjl(InstanceHolder107.bfz(), LastConfigRead))
+            if (!(DateTime.Now > LastConfigRead))
                 return false;
 
-            TimeSpan timeSpan = cl.bht(InstanceHolder107.bfz(), LastConfigRead);
-            if (qu.cjn(ref timeSpan) > cfgIntervall * ArrayLookup.GetDouble(7))
+            TimeSpan timeSpan = DateTime.Now - LastConfigRead;
+            if (timeSpan.TotalSeconds > cfgIntervall * ArrayLookup.GetDouble(7))
             {
                 // The age is read again into a local because it is passed by reference to format
                 // it for the log line.
-                double num = qu.cjn(ref timeSpan);
-                Logger2.akb(hm.brp(new string[]
+                double num = timeSpan.TotalSeconds;
+                Global.WriteLog(string.Concat(new string[]
                 {
                     StringTable.bai(6555),
                     Name,
                     StringTable.bai(6544),
-                    cd.bhd(ref num),
+                    num.ToString(),
                     StringTable.bai(6509)
                 }));
                 return true;
@@ -306,10 +306,10 @@ namespace ProviderDispatcher
             // All strings use one comparison mode, so a change here changes what counts as a
             // configuration change.
             StringComparison comparison = (StringComparison)ArrayLookup.GetInt(6);
-            if (!qv.cjp(DataID, msg.DataID, comparison) || !qv.cjp(Name, msg.Name, comparison)
-                || !qv.cjp(Description, msg.Description, comparison) || !qv.cjp(Text, msg.Text, comparison)
-                || !qv.cjp(Script, msg.Script, comparison) || !qv.cjp(Target, msg.Target, comparison)
-                || !qv.cjp(PrepareScript, msg.PrepareScript, comparison))
+            if (!string.Equals(DataID, msg.DataID, comparison) || !string.Equals(Name, msg.Name, comparison)
+                || !string.Equals(Description, msg.Description, comparison) || !string.Equals(Text, msg.Text, comparison)
+                || !string.Equals(Script, msg.Script, comparison) || !string.Equals(Target, msg.Target, comparison)
+                || !string.Equals(PrepareScript, msg.PrepareScript, comparison))
             {
                 return false;
             }
@@ -317,21 +317,21 @@ namespace ProviderDispatcher
             // Each value is copied to a local because the compare helpers take their first
             // argument by reference.
             bool flag = Active;
-            if (!qw.cjr(ref flag, msg.Active))
+            if (!flag.Equals(msg.Active))
                 return false;
             flag = OnChange;
-            if (!qw.cjr(ref flag, msg.OnChange))
+            if (!flag.Equals(msg.OnChange))
                 return false;
             flag = SendOK;
-            if (!qw.cjr(ref flag, msg.SendOK))
+            if (!flag.Equals(msg.SendOK))
                 return false;
 
             int prioValue = Prio;
-            if (!qx.cjt(ref prioValue, msg.Prio))
+            if (!prioValue.Equals(msg.Prio))
                 return false;
 
             double intervallValue = Intervall;
-            if (!qy.cjv(ref intervallValue, msg.Intervall))
+            if (!intervallValue.Equals(msg.Intervall))
                 return false;
 
             return true;

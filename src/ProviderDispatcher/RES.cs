@@ -32,5 +32,14 @@ namespace ProviderDispatcher
             ResultCode = code;
             ResultText = text;
         }
+
+        /// <summary>
+        /// The alarm database connection for a configuration view, from the DB settings.
+        /// </summary>
+        public static string GetConnectionString(CfgManagerLib.ConfigurationView cv)
+        {
+            Helper.Config cfg = Alarm.Global.Cfg;
+            return String.Format("Server={0};Port=3306;Database={1};Uid={2};Pwd={3};", cfg.DBServer, cfg.DBName, cfg.DBUser, cfg.DBPass);
+        }
     }
 }

@@ -1,5 +1,6 @@
 namespace ProviderDispatcher
 {
+    using global::Alarm;
     using global::Helper;
 
     using System;
@@ -38,7 +39,6 @@ namespace ProviderDispatcher
         private TcpClient _generalClient = null;
         private object _scriptLockObject;
         private int _pageServerPort;
-        private const Logger2.LogLevel _logLevel = Logger2.LogLevel.Debug;
 
         #endregion Fields
 
@@ -50,7 +50,7 @@ namespace ProviderDispatcher
         /// </summary>
         public ScriptThread(ref FileDebug log, MsgSource msg, int pageServerPort)
         {
-            Logger2.Log(StringTable.Get(6021) + msg.Name, _logLevel);
+            Global.WriteLog(StringTable.Get(6021) + msg.Name);
 
             // The configured interval is scaled by a lookup factor into the millisecond value that
             // Thread.Sleep expects.
@@ -100,7 +100,7 @@ namespace ProviderDispatcher
 
         public void Stop()
         {
-            Logger2.Log(StringTable.Get(5969) + _msgSource.Name, _logLevel);
+            Global.WriteLog(StringTable.Get(5969) + _msgSource.Name);
             _terminate = true;
         }
 
@@ -126,7 +126,7 @@ namespace ProviderDispatcher
             }
             catch (Exception)
             {
-                Logger2.Log(StringTable.Get(5561) + _msgSource.Name, _logLevel);
+                Global.WriteLog(StringTable.Get(5561) + _msgSource.Name);
             }
         }
 
@@ -150,7 +150,7 @@ namespace ProviderDispatcher
                 if (script.IsValid)
                 {
                     script.Run();
-                    Logger2.Log(StringTable.Get(4901) + _msgSource.Name + StringTable.Get(3992) + script.Result, _logLevel);
+                    Global.WriteLog(StringTable.Get(4901) + _msgSource.Name + StringTable.Get(3992) + script.Result);
                     // The latest result is stored in the scope so the Target and Text expressions
                     // can refer to it when an alert is built.
                     _parentScope.SetValue(StringTable.Get(4933), script.Result);
@@ -179,7 +179,7 @@ namespace ProviderDispatcher
             catch (Exception ex)
             {
                 int threadId = _activeProviderThread.ManagedThreadId;
-                Logger2.Log(threadId.ToString() + ex.ToString(), _logLevel);
+                Global.WriteLog(threadId.ToString() + ex.ToString());
                 Thread.Sleep(_defaultTimeout);
             }
         }
@@ -192,7 +192,7 @@ namespace ProviderDispatcher
         {
             if (script.ErrorCode != 0)
             {
-                Logger2.Log(formatScriptError(script), _logLevel);
+                Global.WriteLog(formatScriptError(script));
                 return;
             }
 
@@ -200,8 +200,8 @@ namespace ProviderDispatcher
             {
                 if (!string.Equals(_lastTemplate, script.Result, StringComparison.InvariantCulture))
                 {
-                    Logger2.Log(StringTable.Get(3916), _logLevel);
-                    Logger2.Log(string.Format(StringTable.Get(3921), _activeProviderThread.ManagedThreadId, _msgSource.Name, script.Result), _logLevel);
+                    Global.WriteLog(StringTable.Get(3916));
+                    Global.WriteLog(string.Format(StringTable.Get(3921), _activeProviderThread.ManagedThreadId, _msgSource.Name, script.Result));
                     triggerScript();
                 }
                 _matchResult = true;
@@ -239,7 +239,7 @@ namespace ProviderDispatcher
 
         private void triggerScript()
         {
-            Logger2.Log(StringTable.Get(3435) + _msgSource.Name, _logLevel);
+            Global.WriteLog(StringTable.Get(3435) + _msgSource.Name);
             string target = _parentScope.EvalueteValue(_msgSource.Target, false);
             string text = _parentScope.EvalueteValue(_msgSource.Text, false);
 
@@ -250,7 +250,7 @@ namespace ProviderDispatcher
         {
             System.Guid guid = System.Guid.NewGuid();
             _fileDebugObject.WriteLine(StringTable.Get(2981) + guid.ToString());
-            object o = Activator.CreateInstance(Type.GetTypeFromProgID(StringTable.Get(3342), StringTable.Get(2991)));
+            object o = new ScriptEngineLib.ScriptEngineClass();
             s = (ScriptEngineLib.ScriptEngine)o;
             globalScope = s.CreateScope(guid.ToString(), s.CreateBuiltinGlobalScope());
             ScriptEngineLib.Script script = globalScope.CreateCompiledScript(target);
@@ -310,15 +310,15 @@ namespace ProviderDispatcher
 
                 Console.WriteLine(StringTable.Get(2890), dataId);
                 Console.WriteLine(StringTable.Get(459), dataId);
-                Logger2.Log(_msgSource.Name + StringTable.Get(503) + dataId, _logLevel);
+                Global.WriteLog(_msgSource.Name + StringTable.Get(503) + dataId);
                 // The port argument is not used here; the page control port from the logger
                 // settings is passed instead.
-                TcpSend(request, StringTable.Get(481), Logger2.Settings.PageControlPort);
+                TcpSend(request, StringTable.Get(481), Global.Cfg.PageControlPort);
                 _valueReceived = true;
             }
             catch (Exception ex)
             {
-                Logger2.Error(StringTable.Get(358) + _msgSource.Name, ex);
+                Global.WriteException(StringTable.Get(358) + _msgSource.Name, ex);
                 _valueReceived = false;
             }
             return _valueReceived;
@@ -339,13 +339,14 @@ namespace ProviderDispatcher
                         _generalClient = new TcpClient(host, port);
                     }
 
-                    ClientWriter.WriteData(_generalClient.GetStream(), Encoding.GetEncoding(ArrayLookup.GetInt(79)).GetBytes(message + StringTable.Get(313)));
+                    byte[] data = Encoding.GetEncoding(ArrayLookup.GetInt(79)).GetBytes(message + StringTable.Get(313));
+                    _generalClient.GetStream().Write(data, 0, data.Length);
                     Thread.Sleep(0);
                 }
                 catch (Exception ex)
                 {
-                    Logger2.Log(StringTable.Get(304), _logLevel);
-                    Logger2.Error(StringTable.Get(280), ex);
+                    Global.WriteLog(StringTable.Get(304));
+                    Global.WriteException(StringTable.Get(280), ex);
                     if (_generalClient != null)
                     {
                         _generalClient.Close();
@@ -355,8 +356,8 @@ namespace ProviderDispatcher
             }
             catch (Exception ex)
             {
-                Logger2.Log(StringTable.Get(304), _logLevel);
-                Logger2.Error(StringTable.Get(16078), ex);
+                Global.WriteLog(StringTable.Get(304));
+                Global.WriteException(StringTable.Get(16078), ex);
             }
         }
         #endregion Methods

@@ -182,7 +182,7 @@ namespace ProviderDispatcher
         }
         private void InitGPIOService(Object o)
         {
-            new SMSGateway(500, true, false);
+            new SmsPageRelay(500, true, false);
 
             try
             {
@@ -421,7 +421,7 @@ namespace ProviderDispatcher
 
             foreach (string msg in msgs)
             {
-                retmsg = CmdSwitch.Analyze("<?xml version=\"1.0\" encoding=\"" + mode + "\"?> " + msg);
+                retmsg = MessageDispatcher.Dispatch("<?xml version=\"1.0\" encoding=\"" + mode + "\"?> " + msg);
 
             }
             return retmsg;

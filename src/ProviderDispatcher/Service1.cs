@@ -12,7 +12,7 @@ namespace ProviderDispatcher
 {
     public partial class Service1 : ServiceBase
     {
-        private Dispatcher prvd;
+        private SocketDispatch prvd;
 
         public Service1()
         {
@@ -23,13 +23,13 @@ namespace ProviderDispatcher
         {
             // A new dispatcher is created on each start, and the field holds the only reference
             // that OnStop uses.
-            prvd = new Dispatcher();
+            prvd = new SocketDispatch();
         }
 
         protected override void OnStop()
         {
             // This relies on OnStart having run first, since prvd is assigned only there.
-            prvd.StopOpcServer();
+            prvd.Stop();
         }
     }
 }

@@ -132,7 +132,7 @@ namespace Evrito.SMS
             // built without text.
             if (string.IsNullOrEmpty(message))
             {
-                throw ExceptionFactory.ccj(StringTable.bai(7689));
+                throw new ArgumentException(StringTable.bai(7689));
             }
 
             this.Message = message;
@@ -160,7 +160,7 @@ namespace Evrito.SMS
             // text.
             if (string.IsNullOrEmpty(message))
             {
-                throw ExceptionFactory.ccj(StringTable.bai(6236));
+                throw new ArgumentException(StringTable.bai(6236));
             }
 
             this.Message = message;
@@ -181,11 +181,11 @@ namespace Evrito.SMS
         {
             // The fixed parts are removed in this order, each pass on the result of the one
             // before, so a part can only match after earlier removals.
-            e = StringReplacer.bkt(e, StringTable.bai(6146), "");
-            e = StringReplacer.bkt(e, StringTable.bai(6557), "");
-            e = StringReplacer.bkt(e, StringTable.bai(6641), "");
-            e = StringReplacer.bkt(e, StringTable.bai(6649), "");
-            e = StringReplacer.bkt(e, StringTable.bai(6647), "");
+            e = e.Replace(StringTable.bai(6146), "");
+            e = e.Replace(StringTable.bai(6557), "");
+            e = e.Replace(StringTable.bai(6641), "");
+            e = e.Replace(StringTable.bai(6649), "");
+            e = e.Replace(StringTable.bai(6647), "");
             return e;
         }
 
@@ -195,17 +195,17 @@ namespace Evrito.SMS
         /// </summary>
         public static SMSMode GETSMSMode(string mode)
         {
-            if (StringComparer.blr(mode, StringTable.bai(6506)))
+            if (string.Equals(mode, StringTable.bai(6506)))
             {
                 return SMSMode.Redone_Smart;
             }
 
-            if (StringComparer.blr(mode, StringTable.bai(6504)))
+            if (string.Equals(mode, StringTable.bai(6504)))
             {
                 return SMSMode.Informel_PageServer;
             }
 
-            if (StringComparer.blr(mode, StringTable.bai(6498)))
+            if (string.Equals(mode, StringTable.bai(6498)))
             {
                 return SMSMode.Incomming_Message;
             }

@@ -1,0 +1,12 @@
+using CfgManagerLib;
+
+namespace Utils
+{
+  public static class Cfg
+  {
+    public static ConfigurationView GetView()
+    {
+      return new ConfigurationViewClass();
+    }
+  }
+}

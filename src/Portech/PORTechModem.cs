@@ -77,7 +77,7 @@ namespace Portech
         /// </summary>
         public void SetupModem(string ip, string user, string pass, int port = 23)
         {
-            m_Log = new FileDebug("log", "Portech");
+            m_Log = new FileDebug("Log", "Portech");
             m_Log.WriteLine("Start");
 
             lockTX = new object();

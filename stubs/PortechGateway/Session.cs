@@ -2,6 +2,7 @@
 //   on connect           -> "username: "; a line -> "password: "; a line -> "user level = admin"
 //   module1              -> "got!!" (the module is captured)
 //   Ctrl+X (byte 24)     -> the module is released, no answer
+//   AT commands while the module is not captured -> ERROR; other lines -> "command error"
 //   AT+CMGF=1            -> OK (text mode only)
 //   AT+CMGS="<number>"   -> "> ", then the text up to Ctrl+Z (byte 26) -> "+CMGS: <ref>", OK
 //   AT+CMGL="ALL"        -> per message '+CMGL: <i>,"<stat>","<number>",,"<yy/MM/dd,HH:mm:ss+zz>"'
@@ -18,7 +19,7 @@ namespace PortechGateway
 {
     internal class Session
     {
-        private const int CtrlX = 24, CtrlZ = 26, Escape = 27;
+        private const int CtrlX = 24, CtrlZ = 26;
         private readonly TcpClient _client;
         private readonly NetworkStream _stream;
         private readonly int _id;
@@ -96,7 +97,7 @@ namespace PortechGateway
             {
                 Send("ERROR\r\n");
             }
-            else if (command == "AT" || command == "AT+CMGF=1")
+            else if (command == "AT+CMGF=1")
             {
                 Send("OK\r\n");
             }
@@ -104,11 +105,11 @@ namespace PortechGateway
             {
                 SendSms(line.Substring(9, line.Length - 10));
             }
-            else if (command == "AT+CMGL" || command.StartsWith("AT+CMGL=\""))
+            else if (command == "AT+CMGL=\"ALL\"")
             {
-                ListInbox(command.Length > 8 ? line.Substring(9).TrimEnd('"').ToUpperInvariant() : "REC UNREAD");
+                ListInbox();
             }
-            else if (command.StartsWith("AT+CMGD=") && int.TryParse(command.Substring(8).Split(',')[0], out int index))
+            else if (command.StartsWith("AT+CMGD=") && int.TryParse(command.Substring(8), out int index))
             {
                 bool deleted;
                 lock (Program.Lock)
@@ -144,12 +145,6 @@ namespace PortechGateway
                 {
                     throw new IOException("closed while reading the message text");
                 }
-                if (b == Escape)
-                {
-                    Print("RX: <Esc>, message cancelled");
-                    Send("\r\nOK\r\n");
-                    return;
-                }
                 text.WriteByte((byte)b);
             }
             string message = Encoding.UTF8.GetString(text.ToArray());
@@ -159,7 +154,7 @@ namespace PortechGateway
             Send("\r\n+CMGS: " + reference + "\r\n\r\nOK\r\n");
         }
 
-        private void ListInbox(string filter)
+        private void ListInbox()
         {
             var listing = new StringBuilder();
             lock (Program.Lock)
@@ -167,10 +162,6 @@ namespace PortechGateway
                 foreach (var entry in Program.Inbox)
                 {
                     InboxSms sms = entry.Value;
-                    if (filter != "ALL" && filter != sms.Status)
-                    {
-                        continue;
-                    }
                     listing.Append("+CMGL: " + entry.Key + ",\"" + sms.Status + "\",\"" + sms.Number + "\",,\"" + Timestamp(sms.Received) + "\"\r\n");
                     listing.Append(sms.Text + "\r\n");
                     sms.Status = "REC READ";

@@ -7,6 +7,7 @@ using System.IO;
 using System.Net.Security;
 using System.Security.Cryptography.X509Certificates;
 using System.Text;
+using System.Threading;
 using MailBee.Security;
 using MailKit;
 using MailKit.Security;
@@ -27,6 +28,77 @@ namespace MailBee
         SaslPlain = 8,
         SaslCramMD5 = 16,
         SaslNtlm = 32
+    }
+
+    /// <summary>What the SMTP and POP3 clients share: the MailKit client, its cancellation, the busy flag and the log.</summary>
+    public abstract class MailClient<T> : IDisposable where T : MailService
+    {
+        internal T client;
+        internal CancellationTokenSource cancel = new CancellationTokenSource();
+        internal readonly CertificateCheck certificateCheck = new CertificateCheck();
+        private volatile bool busy;
+
+        protected MailClient()
+        {
+            this.Log = new Logger();
+        }
+
+        public Logger Log { get; private set; }
+
+        public bool IsConnected
+        {
+            get { return this.client != null && this.client.IsConnected; }
+        }
+
+        public bool IsBusy
+        {
+            get { return this.busy; }
+        }
+
+        public void Disconnect()
+        {
+            if (this.IsConnected)
+            {
+                this.Run(() => this.client.Disconnect(true, this.cancel.Token));
+            }
+            this.DropClient();
+        }
+
+        /// <summary>Cancels a running operation and drops the connection without QUIT.</summary>
+        public void Abort()
+        {
+            this.cancel.Cancel();
+            this.DropClient();
+            this.cancel = new CancellationTokenSource();
+            this.busy = false;
+        }
+
+        public void Dispose()
+        {
+            this.DropClient();
+        }
+
+        protected virtual void DropClient()
+        {
+            if (this.client != null)
+            {
+                this.client.Dispose();
+                this.client = null;
+            }
+        }
+
+        internal void Run(Action action)
+        {
+            this.busy = true;
+            try
+            {
+                this.certificateCheck.Run(action);
+            }
+            finally
+            {
+                this.busy = false;
+            }
+        }
     }
 
     /// <summary>Session log of a client; with Enabled and MemoryLog set it keeps the protocol talk in memory.</summary>
@@ -149,6 +221,24 @@ namespace MailBee
     internal class CertificateCheck
     {
         internal CertificateValidationFlags Status;
+
+        /// <summary>Runs a client call, turning a refused certificate into the MailBee exception.</summary>
+        internal void Run(Action action)
+        {
+            try
+            {
+                action();
+            }
+            catch (Exception ex)
+            {
+                Exception translated = this.Translate(ex);
+                if (translated != null)
+                {
+                    throw translated;
+                }
+                throw;
+            }
+        }
 
         internal bool Validate(object sender, X509Certificate certificate, X509Chain chain, SslPolicyErrors errors)
         {

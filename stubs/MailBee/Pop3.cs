@@ -17,18 +17,9 @@ namespace MailBee.Pop3Mail
     /// A POP3 session. Connect and Login return false when the server can't be reached or refuses the
     /// login (the reason goes to the log); other failures throw. Deletions take effect at Disconnect.
     /// </summary>
-    public class Pop3 : IDisposable
+    public class Pop3 : MailClient<Pop3Client>
     {
-        private Pop3Client client;
-        private CancellationTokenSource cancel = new CancellationTokenSource();
-        private readonly CertificateCheck certificateCheck = new CertificateCheck();
         private IList<string> uids;
-        private volatile bool busy;
-
-        public Pop3()
-        {
-            this.Log = new Logger();
-        }
 
         /// <summary>Timeout of each network operation in milliseconds; 0 keeps MailKit's default.</summary>
         public int Timeout { get; set; }
@@ -36,18 +27,6 @@ namespace MailBee.Pop3Mail
         public SslStartupMode SslMode { get; set; }
 
         public SecurityProtocol SslProtocol { get; set; }
-
-        public Logger Log { get; private set; }
-
-        public bool IsConnected
-        {
-            get { return this.client != null && this.client.IsConnected; }
-        }
-
-        public bool IsBusy
-        {
-            get { return this.busy; }
-        }
 
         public bool Connect(string serverName, int port)
         {
@@ -153,29 +132,6 @@ namespace MailBee.Pop3Mail
             this.Run(() => this.client.DeleteMessage(index - 1, this.cancel.Token));
         }
 
-        public void Disconnect()
-        {
-            if (this.IsConnected)
-            {
-                this.Run(() => this.client.Disconnect(true, this.cancel.Token));
-            }
-            this.DropClient();
-        }
-
-        /// <summary>Cancels a running operation and drops the connection without QUIT (deletions are not applied).</summary>
-        public void Abort()
-        {
-            this.cancel.Cancel();
-            this.DropClient();
-            this.cancel = new CancellationTokenSource();
-            this.busy = false;
-        }
-
-        public void Dispose()
-        {
-            this.DropClient();
-        }
-
         private void RequireConnection()
         {
             if (!this.IsConnected)
@@ -184,36 +140,10 @@ namespace MailBee.Pop3Mail
             }
         }
 
-        private void DropClient()
+        protected override void DropClient()
         {
-            if (this.client != null)
-            {
-                this.client.Dispose();
-                this.client = null;
-            }
+            base.DropClient();
             this.uids = null;
-        }
-
-        private void Run(Action action)
-        {
-            this.busy = true;
-            try
-            {
-                action();
-            }
-            catch (Exception ex)
-            {
-                Exception translated = this.certificateCheck.Translate(ex);
-                if (translated != null)
-                {
-                    throw translated;
-                }
-                throw;
-            }
-            finally
-            {
-                this.busy = false;
-            }
         }
     }
 }

@@ -93,41 +93,24 @@ namespace MailBee.SmtpMail
     /// Hello logs in with the server's AuthMethods; Send does both itself when needed and keeps the
     /// connection open. Failures throw, except a mail the server refuses, for which Send returns false.
     /// </summary>
-    public class Smtp : IDisposable
+    public class Smtp : MailClient<SmtpClient>
     {
         private const AuthenticationMethods AllMethods = AuthenticationMethods.Regular | AuthenticationMethods.SaslLogin
             | AuthenticationMethods.SaslPlain | AuthenticationMethods.SaslCramMD5 | AuthenticationMethods.SaslNtlm;
 
-        private SmtpClient client;
-        private CancellationTokenSource cancel = new CancellationTokenSource();
-        private readonly CertificateCheck certificateCheck = new CertificateCheck();
         private AuthenticationMethods serverMethods = AllMethods;
         private bool loggedIn;
         private int sentInSession;
-        private volatile bool busy;
 
         public Smtp()
         {
             this.SmtpServers = new SmtpServerCollection();
-            this.Log = new Logger();
             this.Message = new MailMessage();
         }
 
         public SmtpServerCollection SmtpServers { get; private set; }
 
-        public Logger Log { get; private set; }
-
         public MailMessage Message { get; private set; }
-
-        public bool IsConnected
-        {
-            get { return this.client != null && this.client.IsConnected; }
-        }
-
-        public bool IsBusy
-        {
-            get { return this.busy; }
-        }
 
         /// <summary>
         /// The methods the server offered at the last connection. Before any connection, every
@@ -222,29 +205,6 @@ namespace MailBee.SmtpMail
             this.Message = new MailMessage();
         }
 
-        public void Disconnect()
-        {
-            if (this.IsConnected)
-            {
-                this.Run(() => this.client.Disconnect(true, this.cancel.Token));
-            }
-            this.DropClient();
-        }
-
-        /// <summary>Cancels a running operation and drops the connection.</summary>
-        public void Abort()
-        {
-            this.cancel.Cancel();
-            this.DropClient();
-            this.cancel = new CancellationTokenSource();
-            this.busy = false;
-        }
-
-        public void Dispose()
-        {
-            this.DropClient();
-        }
-
         private SmtpServer Server
         {
             get
@@ -257,36 +217,10 @@ namespace MailBee.SmtpMail
             }
         }
 
-        private void DropClient()
+        protected override void DropClient()
         {
-            if (this.client != null)
-            {
-                this.client.Dispose();
-                this.client = null;
-            }
+            base.DropClient();
             this.loggedIn = false;
-        }
-
-        private void Run(Action action)
-        {
-            this.busy = true;
-            try
-            {
-                action();
-            }
-            catch (Exception ex)
-            {
-                Exception translated = this.certificateCheck.Translate(ex);
-                if (translated != null)
-                {
-                    throw translated;
-                }
-                throw;
-            }
-            finally
-            {
-                this.busy = false;
-            }
         }
     }
 }

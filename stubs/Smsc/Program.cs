@@ -7,6 +7,7 @@ using System.Net;
 using System.Net.Sockets;
 using System.Text;
 using System.Threading;
+using smscc;
 
 namespace Smsc
 {
@@ -15,11 +16,6 @@ namespace Smsc
         const uint GenericNack = 0x80000000, BindReceiver = 0x01, BindTransmitter = 0x02, SubmitSm = 0x04,
                    Unbind = 0x06, BindTransceiver = 0x09, EnquireLink = 0x15, Response = 0x80000000;
         const uint EsmeRinvbndsts = 0x04, EsmeRinvcmdid = 0x03, EsmeRinvpaswd = 0x0E, EsmeRinvsysid = 0x0F;
-
-        const string Gsm = "@£$¥èéùìòÇ\nØø\rÅåΔ_ΦΓΛΩΠΨΣΘΞ\u001bÆæßÉ !\"#¤%&'()*+,-./0123456789:;<=>?" +
-                           "¡ABCDEFGHIJKLMNOPQRSTUVWXYZÄÖÑÜ§¿abcdefghijklmnopqrstuvwxyzäöñüà";
-        const string GsmExt = "\f^{}\\[~]|€";
-        static readonly byte[] GsmExtCodes = { 0x0A, 0x14, 0x28, 0x29, 0x2F, 0x3C, 0x3D, 0x3E, 0x40, 0x65 };
 
         static string systemId, password;
         static int messageCounter;
@@ -56,13 +52,13 @@ namespace Smsc
                 {
                     NetworkStream stream = client.GetStream();
                     byte[] head = new byte[16];
-                    while (ReadFull(stream, head, 16))
+                    while (PduBytes.ReadFull(stream, head, 16))
                     {
-                        uint commandId = GetUInt(head, 4), seq = GetUInt(head, 12);
-                        byte[] body = new byte[Math.Max(0, (int)GetUInt(head, 0) - 16)];
-                        if (!ReadFull(stream, body, body.Length))
+                        uint commandId = PduBytes.GetUInt(head, 4), seq = PduBytes.GetUInt(head, 12);
+                        byte[] body = new byte[Math.Max(0, (int)PduBytes.GetUInt(head, 0) - 16)];
+                        if (!PduBytes.ReadFull(stream, body, body.Length))
                             break;
-                        Reader r = new Reader(body);
+                        PduReader r = new PduReader(body);
                         switch (commandId)
                         {
                             case BindTransceiver:
@@ -113,7 +109,7 @@ namespace Smsc
             }
         }
 
-        static string DescribeSubmit(Reader r)
+        static string DescribeSubmit(PduReader r)
         {
             string serviceType = r.CString();
             int srcTon = r.Byte(), srcNpi = r.Byte();
@@ -139,40 +135,16 @@ namespace Smsc
 
         static string Decode(byte[] sm, int at, int dataCoding)
         {
-            switch (dataCoding)
-            {
-                case 0x08:
-                    return Encoding.BigEndianUnicode.GetString(sm, at, sm.Length - at);
-                case 0x02:
-                case 0x03:
-                case 0x04:
-                    return Encoding.GetEncoding(28591).GetString(sm, at, sm.Length - at);
-                case 0x00:
-                case 0x01:
-                    StringBuilder sb = new StringBuilder();
-                    for (int i = at; i < sm.Length; i++)
-                    {
-                        if (sm[i] == 0x1B && i + 1 < sm.Length)
-                        {
-                            int ext = Array.IndexOf(GsmExtCodes, sm[++i]);
-                            sb.Append(ext >= 0 ? GsmExt[ext] : ' ');
-                        }
-                        else
-                            sb.Append(Gsm[sm[i] & 0x7F]);
-                    }
-                    return sb.ToString();
-                default:
-                    return "hex:" + BitConverter.ToString(sm, at, sm.Length - at).Replace("-", "");
-            }
+            return SmsText.Decode(sm, at, sm.Length - at, SmsText.FromDataCoding((byte)dataCoding));
         }
 
         static void Send(Stream stream, uint commandId, uint status, uint seq, byte[] body)
         {
             byte[] pdu = new byte[16 + body.Length];
-            PutUInt(pdu, 0, (uint)pdu.Length);
-            PutUInt(pdu, 4, commandId);
-            PutUInt(pdu, 8, status);
-            PutUInt(pdu, 12, seq);
+            PduBytes.PutUInt(pdu, 0, (uint)pdu.Length);
+            PduBytes.PutUInt(pdu, 4, commandId);
+            PduBytes.PutUInt(pdu, 8, status);
+            PduBytes.PutUInt(pdu, 12, seq);
             Array.Copy(body, 0, pdu, 16, body.Length);
             stream.Write(pdu, 0, pdu.Length);
         }
@@ -182,59 +154,10 @@ namespace Smsc
             return Encoding.ASCII.GetBytes(s + "\0");
         }
 
-        static bool ReadFull(Stream stream, byte[] buffer, int count)
-        {
-            for (int done = 0, n; done < count; done += n)
-                if ((n = stream.Read(buffer, done, count - done)) <= 0)
-                    return false;
-            return true;
-        }
-
-        static void PutUInt(byte[] b, int at, uint v)
-        {
-            b[at] = (byte)(v >> 24);
-            b[at + 1] = (byte)(v >> 16);
-            b[at + 2] = (byte)(v >> 8);
-            b[at + 3] = (byte)v;
-        }
-
-        static uint GetUInt(byte[] b, int at)
-        {
-            return (uint)(b[at] << 24 | b[at + 1] << 16 | b[at + 2] << 8 | b[at + 3]);
-        }
-
         static void Print(string line)
         {
             lock (consoleLock)
                 Console.WriteLine(DateTime.Now.ToString("HH:mm:ss ") + line);
-        }
-
-        class Reader
-        {
-            readonly byte[] b;
-            int at;
-
-            public Reader(byte[] body) { b = body; }
-            public int Byte() { return at < b.Length ? b[at++] : 0; }
-
-            public byte[] Bytes(int n)
-            {
-                n = Math.Max(0, Math.Min(n, b.Length - at));
-                byte[] r = new byte[n];
-                Array.Copy(b, at, r, 0, n);
-                at += n;
-                return r;
-            }
-
-            public string CString()
-            {
-                int end = Array.IndexOf(b, (byte)0, at);
-                if (end < 0)
-                    end = b.Length;
-                string s = Encoding.ASCII.GetString(b, at, end - at);
-                at = Math.Min(b.Length, end + 1);
-                return s;
-            }
         }
     }
 }

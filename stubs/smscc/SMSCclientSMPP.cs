@@ -289,10 +289,10 @@ namespace smscc.SMPP
         bool Send(TcpClient client, uint commandId, uint status, uint seq, byte[] body)
         {
             byte[] pdu = new byte[16 + body.Length];
-            PutUInt(pdu, 0, (uint)pdu.Length);
-            PutUInt(pdu, 4, commandId);
-            PutUInt(pdu, 8, status);
-            PutUInt(pdu, 12, seq);
+            PduBytes.PutUInt(pdu, 0, (uint)pdu.Length);
+            PduBytes.PutUInt(pdu, 4, commandId);
+            PduBytes.PutUInt(pdu, 8, status);
+            PduBytes.PutUInt(pdu, 12, seq);
             Array.Copy(body, 0, pdu, 16, body.Length);
             try
             {
@@ -314,16 +314,16 @@ namespace smscc.SMPP
             {
                 Stream stream = client.GetStream();
                 byte[] head = new byte[16];
-                while (ReadFull(stream, head, 16))
+                while (PduBytes.ReadFull(stream, head, 16))
                 {
                     Pdu pdu = new Pdu
                     {
-                        CommandId = GetUInt(head, 4),
-                        Status = GetUInt(head, 8),
-                        Sequence = GetUInt(head, 12),
-                        Body = new byte[Math.Max(0, (int)GetUInt(head, 0) - 16)]
+                        CommandId = PduBytes.GetUInt(head, 4),
+                        Status = PduBytes.GetUInt(head, 8),
+                        Sequence = PduBytes.GetUInt(head, 12),
+                        Body = new byte[Math.Max(0, (int)PduBytes.GetUInt(head, 0) - 16)]
                     };
-                    if (!ReadFull(stream, pdu.Body, pdu.Body.Length))
+                    if (!PduBytes.ReadFull(stream, pdu.Body, pdu.Body.Length))
                         break;
                     lock (sync)
                         lastReceived = DateTime.UtcNow;
@@ -485,27 +485,6 @@ namespace smscc.SMPP
             return time.ToString("yyMMddHHmmss") + (time.Millisecond / 100) + quarters.ToString("00") + (offset < TimeSpan.Zero ? "-" : "+");
         }
 
-        static bool ReadFull(Stream stream, byte[] buffer, int count)
-        {
-            for (int done = 0, n; done < count; done += n)
-                if ((n = stream.Read(buffer, done, count - done)) <= 0)
-                    return false;
-            return true;
-        }
-
-        static void PutUInt(byte[] b, int at, uint v)
-        {
-            b[at] = (byte)(v >> 24);
-            b[at + 1] = (byte)(v >> 16);
-            b[at + 2] = (byte)(v >> 8);
-            b[at + 3] = (byte)v;
-        }
-
-        static uint GetUInt(byte[] b, int at)
-        {
-            return (uint)(b[at] << 24 | b[at + 1] << 16 | b[at + 2] << 8 | b[at + 3]);
-        }
-
         class Pdu
         {
             public uint CommandId, Status, Sequence;
@@ -523,43 +502,5 @@ namespace smscc.SMPP
             public byte[] ToArray() { return ms.ToArray(); }
         }
 
-        class PduReader
-        {
-            readonly byte[] b;
-            int at;
-
-            public PduReader(byte[] body) { b = body; }
-            public int Byte() { return at < b.Length ? b[at++] : 0; }
-
-            public byte[] Bytes(int n)
-            {
-                n = Math.Max(0, Math.Min(n, b.Length - at));
-                byte[] r = new byte[n];
-                Array.Copy(b, at, r, 0, n);
-                at += n;
-                return r;
-            }
-
-            public string CString()
-            {
-                int end = Array.IndexOf(b, (byte)0, at);
-                if (end < 0)
-                    end = b.Length;
-                string s = Encoding.ASCII.GetString(b, at, end - at);
-                at = Math.Min(b.Length, end + 1);
-                return s;
-            }
-
-            public Dictionary<ushort, byte[]> Tlvs()
-            {
-                Dictionary<ushort, byte[]> tlvs = new Dictionary<ushort, byte[]>();
-                while (at + 4 <= b.Length)
-                {
-                    ushort tag = (ushort)(Byte() << 8 | Byte());
-                    tlvs[tag] = Bytes(Byte() << 8 | Byte());
-                }
-                return tlvs;
-            }
-        }
     }
 }

@@ -1,7 +1,9 @@
 // Stand-in for the smscc/smsce SMS libraries (not available here): the data codings shared by the
-// SMPP client and the multipart encoder, and the text conversions behind them.
+// SMPP client and the multipart encoder, the text conversions behind them and the PDU field reader
+// (shared with the SMSC stand-in).
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Text;
 
 namespace smscc
@@ -110,5 +112,70 @@ namespace smscc
         {
             return count == 0 ? "" : BitConverter.ToString(data, offset, count).Replace("-", "");
         }
+    }
+
+    /// <summary>Reads the fields of a PDU body in order.</summary>
+    internal class PduReader
+    {
+        readonly byte[] b;
+        int at;
+
+        public PduReader(byte[] body) { b = body; }
+        public int Byte() { return at < b.Length ? b[at++] : 0; }
+
+        public byte[] Bytes(int n)
+        {
+            n = Math.Max(0, Math.Min(n, b.Length - at));
+            byte[] r = new byte[n];
+            Array.Copy(b, at, r, 0, n);
+            at += n;
+            return r;
+        }
+
+        public string CString()
+        {
+            int end = Array.IndexOf(b, (byte)0, at);
+            if (end < 0)
+                end = b.Length;
+            string s = Encoding.ASCII.GetString(b, at, end - at);
+            at = Math.Min(b.Length, end + 1);
+            return s;
+        }
+
+        public Dictionary<ushort, byte[]> Tlvs()
+        {
+            Dictionary<ushort, byte[]> tlvs = new Dictionary<ushort, byte[]>();
+            while (at + 4 <= b.Length)
+            {
+                ushort tag = (ushort)(Byte() << 8 | Byte());
+                tlvs[tag] = Bytes(Byte() << 8 | Byte());
+            }
+            return tlvs;
+        }
+    }
+
+    /// <summary>The big-endian integers and full reads of the PDU framing.</summary>
+    internal static class PduBytes
+    {
+    public static bool ReadFull(Stream stream, byte[] buffer, int count)
+    {
+        for (int done = 0, n; done < count; done += n)
+            if ((n = stream.Read(buffer, done, count - done)) <= 0)
+                return false;
+        return true;
+    }
+
+    public static void PutUInt(byte[] b, int at, uint v)
+    {
+        b[at] = (byte)(v >> 24);
+        b[at + 1] = (byte)(v >> 16);
+        b[at + 2] = (byte)(v >> 8);
+        b[at + 3] = (byte)v;
+    }
+
+    public static uint GetUInt(byte[] b, int at)
+    {
+        return (uint)(b[at] << 24 | b[at + 1] << 16 | b[at + 2] << 8 | b[at + 3]);
+    }
     }
 }

@@ -140,12 +140,7 @@ namespace Smsc
 
         static void Send(Stream stream, uint commandId, uint status, uint seq, byte[] body)
         {
-            byte[] pdu = new byte[16 + body.Length];
-            PduBytes.PutUInt(pdu, 0, (uint)pdu.Length);
-            PduBytes.PutUInt(pdu, 4, commandId);
-            PduBytes.PutUInt(pdu, 8, status);
-            PduBytes.PutUInt(pdu, 12, seq);
-            Array.Copy(body, 0, pdu, 16, body.Length);
+            byte[] pdu = PduBytes.Frame(commandId, status, seq, body);
             stream.Write(pdu, 0, pdu.Length);
         }
 

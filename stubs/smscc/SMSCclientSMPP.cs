@@ -288,12 +288,7 @@ namespace smscc.SMPP
 
         bool Send(TcpClient client, uint commandId, uint status, uint seq, byte[] body)
         {
-            byte[] pdu = new byte[16 + body.Length];
-            PduBytes.PutUInt(pdu, 0, (uint)pdu.Length);
-            PduBytes.PutUInt(pdu, 4, commandId);
-            PduBytes.PutUInt(pdu, 8, status);
-            PduBytes.PutUInt(pdu, 12, seq);
-            Array.Copy(body, 0, pdu, 16, body.Length);
+            byte[] pdu = PduBytes.Frame(commandId, status, seq, body);
             try
             {
                 lock (writeLock)

@@ -157,6 +157,18 @@ namespace smscc
     /// <summary>The big-endian integers and full reads of the PDU framing.</summary>
     internal static class PduBytes
     {
+        /// <summary>A whole PDU: the 16-byte header (length, command, status, sequence) and the body.</summary>
+        public static byte[] Frame(uint commandId, uint status, uint seq, byte[] body)
+        {
+            byte[] pdu = new byte[16 + body.Length];
+            PutUInt(pdu, 0, (uint)pdu.Length);
+            PutUInt(pdu, 4, commandId);
+            PutUInt(pdu, 8, status);
+            PutUInt(pdu, 12, seq);
+            Array.Copy(body, 0, pdu, 16, body.Length);
+            return pdu;
+        }
+
     public static bool ReadFull(Stream stream, byte[] buffer, int count)
     {
         for (int done = 0, n; done < count; done += n)

@@ -52,8 +52,6 @@ internal static class MessageDispatcher
                 xmlMail = mailSerializer.Deserialize(objectXml) as MailXML;
             }
             int port = xmlMail.Port;
-            // The port is passed by reference and may be adjusted by the resolver before the key
-            // is built.
             prov_idf = string.Concat(xmlMail.Server, port.ToString(), xmlMail.User);
             if (string.Equals(prov_idf, StringTable.bai(7958)))
             {
@@ -100,11 +98,10 @@ internal static class MessageDispatcher
             if (string.Equals(xmlMail.FKTName, StringTable.bai(7331)))
             {
                 string mailText = provider.GetUnreadMail(xmlMail);
-                // When no unread mail is found, only a -1 result is formatted, and mailText is
-                // still returned as it is.
+                // When no unread mail is found, a -1 result is returned.
                 if (string.IsNullOrEmpty(mailText))
                 {
-                    Global.GetResponseXML(-1, StringTable.bai(7346));
+                    return Global.GetResponseXML(-1, StringTable.bai(7346));
                 }
 
                 return mailText;

@@ -128,6 +128,7 @@ internal class SmsPageRelay
         {
             this.sendipt = new Thread(new ParameterizedThreadStart(this.RunSendLoop));
             this.sendipt.SetApartmentState(ApartmentState.STA);
+            this.sendipt.IsBackground = true;
             this.sendipt.Start(null);
         }
         catch (Exception ex)
@@ -143,6 +144,7 @@ internal class SmsPageRelay
         {
             this.recvipt = new Thread(new ParameterizedThreadStart(this.RunReceiveLoop));
             this.recvipt.SetApartmentState(ApartmentState.STA);
+            this.recvipt.IsBackground = true;
             this.recvipt.Start(null);
         }
         catch (Exception ex)

@@ -639,6 +639,7 @@ namespace Portech
                         m_Terminate = false;
                         clientThread = new Thread(new ParameterizedThreadStart(WatchPortech));
                         clientThread.SetApartmentState(ApartmentState.STA);
+                        clientThread.IsBackground = true;
                         clientThread.Start(output);
                         return true;
                     }

@@ -280,8 +280,7 @@ namespace ProviderDispatcher
             TimeSpan timeSpan = DateTime.Now - LastConfigRead;
             if (timeSpan.TotalSeconds > cfgIntervall * ArrayLookup.GetDouble(7))
             {
-                // The age is read again into a local because it is passed by reference to format
-                // it for the log line.
+                // The age is read into a local to format it for the log line.
                 double num = timeSpan.TotalSeconds;
                 Global.WriteLog(string.Concat(new string[]
                 {
@@ -314,8 +313,7 @@ namespace ProviderDispatcher
                 return false;
             }
 
-            // Each value is copied to a local because the compare helpers take their first
-            // argument by reference.
+            // Each value is copied to a local and compared with the other source's value.
             bool flag = Active;
             if (!flag.Equals(msg.Active))
                 return false;

@@ -33,13 +33,22 @@ class MailWorker
             try
             {
                 System.Threading.Monitor.TryEnter(_syncobj, ref lockTaken);
+                if (!lockTaken)
+                {
+                    return;
+                }
                 if (smtpMailsQueue.Count > ArrayLookup.GetInt(7))
                 {
                     Global.WriteLog(StringTable.bai(6694) + smtpMailsQueue.Count.ToString());
                 }
                 while (smtpMailsQueue.Count > 0)
                 {
-                    SendQueuedMail(smtpMailsQueue.Dequeue());
+                    MailXML next;
+                    lock (smtpMailsQueue)
+                    {
+                        next = smtpMailsQueue.Dequeue();
+                    }
+                    SendQueuedMail(next);
                 }
             }
             finally
@@ -67,7 +76,10 @@ class MailWorker
 
     public void Enqueue(MailXML mailXml)
     {
-        smtpMailsQueue.Enqueue(mailXml);
+        lock (smtpMailsQueue)
+        {
+            smtpMailsQueue.Enqueue(mailXml);
+        }
     }
 
     internal int SendQueuedMail(MailXML mXml)

@@ -44,8 +44,8 @@ static class Program
 
         EventLog.WriteEntry("DRADEFEN Provider Dispatcher", "Starting Processes");
 
-        // The stop follows straight after construction with no wait, so a debug run exercises only
-        // startup and shutdown.
+        // The service runs until Enter is pressed, then stops.
+        Console.ReadLine();
         provd.Stop();
 
         // The process always exits with code 0 once the stop call returns.

@@ -17,7 +17,7 @@ internal class SmsPageRelay
     private string sSMSModemPassword;
     private int SMSSendDelay;
     private bool bSkip;
-    private Stack<SMSMessage> SendSMSMsgQueue;
+    private Queue<SMSMessage> SendSMSMsgQueue;
     private Queue<string> SendCmdMsgQueue;
     private Queue<string> getSMSStatusQueue;
     private object SendCmdMsgQueueLock;
@@ -43,7 +43,7 @@ internal class SmsPageRelay
         this.SMSSendTimeout = ArrayLookup.GetInt(13);
         this.sSMSModemPassword = StringTable.bai(7695);
         this.SMSSendDelay = ArrayLookup.GetInt(25);
-        this.SendSMSMsgQueue = new Stack<SMSMessage>(ArrayLookup.GetInt(7));
+        this.SendSMSMsgQueue = new Queue<SMSMessage>(ArrayLookup.GetInt(7));
         this.SendCmdMsgQueue = new Queue<string>(ArrayLookup.GetInt(7));
         this.getSMSStatusQueue = new Queue<string>(ArrayLookup.GetInt(7));
         this.SendCmdMsgQueueLock = new object();
@@ -87,7 +87,9 @@ internal class SmsPageRelay
         this.debug.WriteLine(StringTable.bai(5678) + Global.Cfg.SMSCommandPort.ToString());
         this.sControlPort = Global.Cfg.SMSCommandPort;
         this.sSMSModemPassword = Global.Cfg.SMSPassword;
-        this.ListenForCommands(null);
+        Thread listenThread = new Thread(new ParameterizedThreadStart(this.ListenForCommands));
+        listenThread.IsBackground = true;
+        listenThread.Start(null);
     }
 
     private void SetPara(string modemIP, int port, string password)
@@ -181,7 +183,7 @@ internal class SmsPageRelay
                 {
                     if (this.SendSMSMsgQueue.Count > 0)
                     {
-                        SMSMessage msg = this.SendSMSMsgQueue.Pop();
+                        SMSMessage msg = this.SendSMSMsgQueue.Dequeue();
                         log.WriteHeader(string.Concat(StringTable.bai(4168), msg.Mode.ToString(), StringTable.bai(4185), msg.Number));
                         if ((int)msg.Mode == 0)
                         {
@@ -451,7 +453,7 @@ internal class SmsPageRelay
             SMSMessage msg = new SMSMessage(text, parts[2], extId, mode, parts[1]);
             lock (this.SendSMSMsgQueueLock)
             {
-                this.SendSMSMsgQueue.Push(msg);
+                this.SendSMSMsgQueue.Enqueue(msg);
             }
             return true;
         }

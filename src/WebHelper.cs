@@ -45,7 +45,9 @@ static class WebHelper
             {
                 Stream objStream = objResponse.GetResponseStream();
                 byte[] buffer = new byte[ArrayLookup.GetInt(81)];
-                int n = objStream.Read(buffer, 0, buffer.Length);
+                int n = 0, read;
+                while (n < buffer.Length && (read = objStream.Read(buffer, n, buffer.Length - n)) > 0)
+                    n += read;
                 string strTemp = System.Text.ASCIIEncoding.ASCII.GetString(buffer, 0, n);
                 if (strTemp.IndexOf(StringTable.bai(4918)) > -1)
                 {

@@ -91,3 +91,10 @@ CREATE TABLE IF NOT EXISTS X_Nurse (
     `sammelfax` VARCHAR(64)  NULL,
     `kontakte`  TEXT         NULL
 ) DEFAULT CHARSET = utf8mb4;
+
+-- Listed by GetTableAsJSON when it is called with isEvrito false.
+CREATE TABLE IF NOT EXISTS paragraph (
+    id    INT          NOT NULL AUTO_INCREMENT PRIMARY KEY,
+    name  VARCHAR(255) NULL,
+    value TEXT         NULL
+) DEFAULT CHARSET = utf8mb4;

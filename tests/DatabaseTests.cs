@@ -1,6 +1,9 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
+using System.Threading;
 using Alarm;
+using Newtonsoft.Json.Linq;
 using Xunit;
 
 namespace ProviderDispatcher.Tests
@@ -26,6 +29,7 @@ namespace ProviderDispatcher.Tests
             db.ExecuteScalar("DELETE FROM `X_Nurse` WHERE `telefon` LIKE 'T-94%'");
             db.ExecuteScalar("DELETE FROM do_room WHERE name LIKE 'T-Room%'");
             db.ExecuteScalar("ALTER TABLE do_room AUTO_INCREMENT = 1");
+            db.ExecuteScalar("DELETE FROM paragraph WHERE name LIKE 'T-Para%'");
             db.Close();
         }
 
@@ -43,7 +47,21 @@ namespace ProviderDispatcher.Tests
             // SetODBCValue writes the value as an escaped SQL literal: it must come back unchanged.
             string odd = "It's \"new\" \\ \r\n\t\b";
             db.SetODBCValue("RufZiel", "sonderziele", "string", "Telefon='T-9402'", odd);
-            Assert.Equal(odd, db.GetODBCValue("RufZiel", "sonderziele", "int", "Telefon='T-9402'"));
+            Assert.Equal(odd, db.GetODBCValue("RufZiel", "sonderziele", "string", "Telefon='T-9402'"));
+
+            // A date is written in the form MySQL reads, whatever the culture; NULL reads as the default.
+            CultureInfo culture = Thread.CurrentThread.CurrentCulture;
+            Thread.CurrentThread.CurrentCulture = new CultureInfo("de-DE");
+            try
+            {
+                Assert.Equal(1L, db.SetODBCValue("RufZiel", "sonderziele", "datetime", "Telefon='T-9402'", new DateTime(2026, 12, 14, 15, 30, 0)));
+            }
+            finally
+            {
+                Thread.CurrentThread.CurrentCulture = culture;
+            }
+            Assert.Equal("2026-12-14 15:30:00", db.GetODBCValue("RufZiel", "sonderziele", "string", "Telefon='T-9402'"));
+            Assert.Equal(0, db.GetODBCValue<int>("SELECT NULL"));
 
             Assert.True(db.RemoveFromSonderzieleTable("T-9402"));
             Assert.False(db.RemoveFromSonderzieleTable("T-9402"));
@@ -56,6 +74,27 @@ namespace ProviderDispatcher.Tests
                 db.GetODBCTableAsList("id=" + id, "id,zone_id,name,one_way_audio,description", "do_room"));
             Assert.True(db.RemoveFromdo_roomTable(id));
             Assert.Equal("0", db.ExecuteScalar("SELECT COUNT(*) FROM do_room WHERE id=" + id));
+        }
+
+        [Fact]
+        public void ManagerWithoutEvritoWritesAndListsThroughItsOwnConnection()
+        {
+            DBManager plain = new DBManager(Global.Cfg.DBName, false);
+            try
+            {
+                Assert.True(plain.UpdateSonderzielTable(null, new[] { "T-9431", "Station 1", "Code", "0" }, false));
+                Assert.True(plain.UpdateSonderzielTable("T-9431", new[] { "T-9432", "Station 2", "Code", "1" }, false));
+                Assert.False(plain.UpdateSonderzielTable("T-9432", new[] { "T-9432", "Other", "Other", "0" }, true));
+                Assert.Equal("Station 2", db.GetODBCValue("RufZiel", "sonderziele", "string", "Telefon='T-9432'"));
+
+                db.ExecuteScalar("INSERT INTO paragraph (name, value) VALUES ('T-Para', 'say \"hi\" \\\\ there')");
+                JObject json = JObject.Parse(plain.GetTableAsJSON("", "", "", "", false, ref plain));
+                Assert.Contains(json["data"], row => (string)row[1] == "T-Para" && (string)row[2] == "say 'hi' \\ there");
+            }
+            finally
+            {
+                plain.Close();
+            }
         }
 
         [Fact]

@@ -3,6 +3,7 @@ using System.Collections;
 using System.IO;
 using System.Linq;
 using System.Reflection;
+using CfgManagerLib;
 using MailBee;
 using MailTools;
 using Xunit;
@@ -107,6 +108,11 @@ namespace ProviderDispatcher.Tests
                     Assert.Single(saved.Split(new[] { "Content-Disposition: attachment" }, StringSplitOptions.None).Skip(1));
                     Assert.Contains("filename=report.pdf", saved);
                     Assert.Contains(Convert.ToBase64String(File.ReadAllBytes(pdf)), saved);
+
+                    // A page server port that is no number: the report fails once, and SendMail returns its error code.
+                    mb.PageServerPort = "none";
+                    Assert.Equal(ArrayLookup.GetInt(121), new Mail().SendMail("TOKEN", mb.Server, mb.Port, mb.User, mb.Pass, mb.Timeout, mb.To, mb.From,
+                        mb.Subject, mb.Body, mb.SSLMode, mb.Auth, "", 0, true, mb, 10));
                 }
             }
             finally
@@ -131,6 +137,24 @@ namespace ProviderDispatcher.Tests
             Assert.Equal(AuthenticationMethods.SaslCramMD5, r("str656"));
             Assert.Equal(AuthenticationMethods.SaslPlain, r("str616"));
             Assert.Equal(AuthenticationMethods.Regular, r("other"));
+        }
+
+        [Fact]
+        public void PollWhoseForwardRulesCannotBeReadReturnsMinusOne()
+        {
+            string dataFile = ConfigurationViewClass.DataFile;
+            string file = Path.Combine(Path.GetTempPath(), "NoRules_" + Guid.NewGuid().ToString("N") + ".xml");
+            File.WriteAllText(file, "<ConfigData><Item /></ConfigData>");
+            ConfigurationViewClass.DataFile = file;
+            try
+            {
+                Assert.Equal(-1, new Mail().GetPOP3Msg(20000, "127.0.0.1", int.Parse(Pop3Port), "box", "pw", 0, 0, "str652", true));
+            }
+            finally
+            {
+                ConfigurationViewClass.DataFile = dataFile;
+                File.Delete(file);
+            }
         }
 
         [Fact]

@@ -19,6 +19,7 @@ namespace ProviderDispatcher.Tests
         public PortechGatewayFixture()
         {
             Gateway = new StandIn("PortechGateway", "23", "-user", "admin", "-password", "pw");
+            File.Delete(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Log", DateTime.Now.ToString("yyyy-MM-dd") + "_Portech.log"));
             SetParaReply = ServiceFixture.Exchange(9990, "str827;127.0.0.1;9995;pw;admin\n");
             Gateway.WaitFor(20000, "TX: user level = admin");
         }
@@ -60,6 +61,7 @@ namespace ProviderDispatcher.Tests
             Assert.True(cmgs > 0 && received[cmgs - 1].EndsWith("RX: AT+CMGF=1"), string.Join("\n", received));
             Assert.EndsWith("RX: Fire alarm hall 3<Ctrl+Z>", received[cmgs + 1]);
             Assert.NotNull(service.PageServer.WaitFor(20000, "SetCallResult", "<CallSubId>94711</CallSubId>"));
+            Assert.DoesNotContain("TX: pw\r\n", ReadLog("Log", "Portech"));
         }
 
         [Fact]

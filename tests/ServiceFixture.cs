@@ -12,7 +12,7 @@ namespace ProviderDispatcher.Tests
     /// </summary>
     public sealed class ServiceFixture : IDisposable
     {
-        public readonly StandIn PageServer;
+        public StandIn PageServer;
         internal readonly SocketDispatch Dispatch;
 
         public ServiceFixture()

@@ -1,4 +1,7 @@
 using System;
+using System.IO;
+using System.Threading;
+using System.Threading.Tasks;
 using System.Net.Sockets;
 using Alarm;
 using Xunit;
@@ -22,6 +25,45 @@ namespace ProviderDispatcher.Tests
                 Assert.True(client.Connected);
 
             Assert.Equal("str944", ServiceFixture.Exchange(Global.Cfg.SMSCommandPort, "str827;127.0.0.1;9991;secret\n"));
+        }
+
+        [Fact]
+        public void SettingsFileIsReadAndLeftClosed()
+        {
+            Assert.Equal(4567, new Helper.Config().ImportFromFile().PageControlPort);
+            using (File.Open(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "ProviderDispatcher.xml"), FileMode.Open, FileAccess.ReadWrite, FileShare.None))
+            {
+            }
+        }
+
+        [Fact]
+        public void RelayConstructorReturnsWithItsCommandPortListening()
+        {
+            int port = Global.Cfg.SMSCommandPort;
+            Global.Cfg.SMSCommandPort = 9989;
+            try
+            {
+                Assert.True(Task.Run(() => new SmsPageRelay(500, true, false)).Wait(10000));
+                Assert.Equal("str944", ServiceFixture.Exchange(9989, "none\n"));
+            }
+            finally
+            {
+                Global.Cfg.SMSCommandPort = port;
+            }
+        }
+
+        [Fact]
+        public void ResultsReachThePageServerAgainAfterItWasAway()
+        {
+            service.PageServer.Dispose();
+            for (int i = 0; i < 3; i++)
+            {
+                Record.Exception(() => Global.SendCallResultToPageServer(4567, "AWAY" + i, "", 0));
+                Thread.Sleep(300);
+            }
+            service.PageServer = new StandIn("PageServer", "4567");
+            Global.SendCallResultToPageServer(4567, "BACK", "", 0);
+            Assert.NotNull(service.PageServer.WaitFor(10000, "<CallSubId>BACK</CallSubId>"));
         }
 
         [Fact]

@@ -73,6 +73,27 @@ namespace ProviderDispatcher.Tests
         }
 
         [Fact]
+        public void EachSessionKeepsItsOwnCheckedLoginAndUnknownSessionsGetNoView()
+        {
+            Assert.Equal(0, manager.Add(session, "", "", false));
+            Assert.Equal(1, manager.Add(Guid.NewGuid(), "other", "", true));
+            Assert.Equal("editor", manager.GetView(session).UserName);
+
+            Assert.Null(manager.GetView(Guid.NewGuid()));
+            Assert.Null(manager.GetItem(Guid.NewGuid(), "\\Site\\Pager"));
+            Assert.Null(new SessionManager("nobody").GetItemByID(Guid.NewGuid(), "P-1"));
+        }
+
+        [Fact]
+        public void SetItemValuesWorksWithoutSelectionAndRestoresTheSelectedItem()
+        {
+            Assert.Equal("\\Site\\Pager\\Note", manager.SetItemValues(session, new Dictionary<string, string> { { "value", "third" } }, "\\Site\\Pager\\Note"));
+            Assert.True(manager.SetSelectedItem(session, "\\Site\\Pager"));
+            manager.SetItemValues(session, new Dictionary<string, string> { { "value", "Low" } }, "\\Site\\Low");
+            Assert.Equal("\\Site\\Pager", manager.GetSelectedItemFullName(session));
+        }
+
+        [Fact]
         public void IsGroupTakesClassTypes100To199()
         {
             Assert.Equal(-1, manager.IsGroup(Guid.NewGuid()));

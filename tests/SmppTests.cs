@@ -48,7 +48,7 @@ namespace ProviderDispatcher.Tests
                 string text = string.Concat(Enumerable.Repeat("0123456789", 20));
 
                 Assert.Equal("", MessageDispatcher.Dispatch(Request(first, text)));
-                Assert.NotNull(WaitForResult(first, "<Result>18</Result>"));
+                Assert.NotNull(WaitForResult(first, "<Result>0</Result></PageCmd>"));
                 string[] parts = smsc.Lines.Where(l => l.Contains(" SUBMIT ")).ToArray();
                 Assert.Equal(2, parts.Length);
                 Match one = Regex.Match(parts[0], "to=004917012345 .*esm_class=0x40 .*udh=050003(..)0201 text\\[153\\]=\"" + text.Substring(0, 153) + "\"");
@@ -57,7 +57,7 @@ namespace ProviderDispatcher.Tests
                 Assert.Equal(one.Groups[1].Value, two.Groups[1].Value);
 
                 MessageDispatcher.Dispatch(Request(second, "second"));
-                Assert.NotNull(WaitForResult(second, "<Result>18</Result>"));
+                Assert.NotNull(WaitForResult(second, "<Result>0</Result></PageCmd>"));
                 Assert.NotNull(smsc.WaitFor(5000, " SUBMIT ", "udh=- text[6]=\"second\""));
                 Assert.Single(smsc.Lines, l => l.Contains(" BIND "));
                 Assert.Single(smsc.Lines, l => l.EndsWith(" connected"));

@@ -147,6 +147,7 @@ namespace Alarm
                 ODBCExceptionDebugOut(exception, "DB: KeepAlive() - Fehler beim MySQL KeepAlive");
                 lock (m_Mutex)
                 {
+                    m_Connection.Dispose();
                     m_Connection = CreateConnection();
                     m_Connection.Open();
                 }
@@ -260,7 +261,7 @@ namespace Alarm
                 using (IDbCommand command = CreateODBCCommmand(sql, m_Connection))
                 {
                     object gettedValue = command.ExecuteScalar();
-                    if (fieldtype == "int" || fieldtype == "bool")
+                    if (fieldtype == "int" || fieldtype == "bool" || fieldtype == "string" || fieldtype == "text")
                     {
                         return Convert.ToString(gettedValue);
                     }
@@ -382,7 +383,7 @@ namespace Alarm
                     using (IDbCommand command = CreateODBCCommmand(sql, m_Connection))
                     {
                         object value = command.ExecuteScalar();
-                        if (value == null)
+                        if (value == null || value == DBNull.Value)
                         {
                             return default(T);
                         }
@@ -453,7 +454,7 @@ namespace Alarm
                 }
                 else if (value is System.DateTime)
                 {
-                    sql = sql + "'" + EscapeMySQL(Convert.ToString(value)) + "'";
+                    sql = sql + "'" + ((DateTime)value).ToString("yyyy-MM-dd HH:mm:ss") + "'";
                 }
                 else
                 {
@@ -469,7 +470,7 @@ namespace Alarm
                 {
                     using (IDbCommand command = CreateODBCCommmand(sql, m_Connection))
                     {
-                        return Convert.ToInt64(command.ExecuteScalar());
+                        return Convert.ToInt64(command.ExecuteNonQuery());
                     }
                 }
             }
@@ -1179,16 +1180,16 @@ namespace Alarm
             try
             {
                 int rows = 0;
-                using (SqlConnection connection = new SqlConnection(m_sSDSN))
+                using (IDbConnection connection = CreateConnection())
                 {
                     connection.Open();
-                    using (SqlCommand command = new SqlCommand(sql))
+                    using (IDbCommand command = CreateODBCCommmand(sql, connection))
                     {
                         command.Connection = connection;
                         AddParameters(command, args);
                         if (connection.State == ConnectionState.Open)
                         {
-                            SqlDataReader reader = command.ExecuteReader();
+                            IDataReader reader = command.ExecuteReader();
                             while (reader.Read())
                             {
                                 rows += 1;
@@ -1257,10 +1258,10 @@ namespace Alarm
             {
                 int rows = 0;
                 string sql = "UPDATE " + table + " SET " + values + " WHERE " + @where;
-                using (SqlConnection connection = new SqlConnection(m_sSDSN))
+                using (IDbConnection connection = CreateConnection())
                 {
                     connection.Open();
-                    using (SqlCommand command = new SqlCommand(sql))
+                    using (IDbCommand command = CreateODBCCommmand(sql, connection))
                     {
                         command.Connection = connection;
                         AddParameters(command, args);
@@ -1323,10 +1324,10 @@ namespace Alarm
             {
                 int rows = 0;
                 string sql = "INSERT INTO " + table + " VALUES (" + values + ")";
-                using (SqlConnection connection = new SqlConnection(m_sSDSN))
+                using (IDbConnection connection = CreateConnection())
                 {
                     connection.Open();
-                    using (SqlCommand command = new SqlCommand(sql))
+                    using (IDbCommand command = CreateODBCCommmand(sql, connection))
                     {
                         command.Connection = connection;
                         AddParameters(command, args);
@@ -1386,22 +1387,22 @@ namespace Alarm
                 StringBuilder table = new StringBuilder(100);
                 table.Append("{\"data\":[");
 
-                using (SqlConnection connection = new SqlConnection(m_sSDSN))
+                using (IDbConnection connection = CreateConnection())
                 {
                     connection.Open();
-                    using (SqlCommand command = new SqlCommand(sql))
+                    using (IDbCommand command = CreateODBCCommmand(sql, connection))
                     {
                         command.Connection = connection;
                         if (connection.State == ConnectionState.Open)
                         {
-                            SqlDataReader reader = command.ExecuteReader();
+                            IDataReader reader = command.ExecuteReader();
                             while (reader.Read())
                             {
                                 int fieldCount = reader.FieldCount;
                                 string row = "[";
                                 for (int i = 0; i < fieldCount; i++)
                                 {
-                                    row = row + "\"" + reader.GetValue(i).ToString().Replace("\"", "'");
+                                    row = row + "\"" + EncodeJsString(reader.GetValue(i).ToString().Replace("\"", "'"));
 
                                     if (i != fieldCount - 1)
                                     {
@@ -1409,11 +1410,11 @@ namespace Alarm
                                         continue;
                                     }
 
-                                    string id = Convert.ToString(reader.GetValue(0));
+                                    string id = EncodeJsString(Convert.ToString(reader.GetValue(0)));
                                     row = row + "\",\"" + id + "\",\"" + id + "\",\"" + id + "\"";
                                 }
                                 row += "],";
-                                table.Append(EncodeJsString(row));
+                                table.Append(row);
                             }
                         }
                         if (table[table.Length - 1] == ',')

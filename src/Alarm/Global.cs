@@ -299,6 +299,9 @@ namespace Alarm
                         if (tcpClientPS.Client != null && !tcpClientPS.Connected)
                         {
                             tcpClientPS.Close();
+                            // Cleared first, so a refused connect leaves no closed client behind
+                            // and the next call connects anew.
+                            tcpClientPS = null;
                             tcpClientPS = new TcpClient("127.0.0.1", port);
                             if (tcpClientPS.Connected)
                                 tcpClientPS.Client.Send(System.Text.Encoding.GetEncoding(1252).GetBytes(str.ToString()));

@@ -29,6 +29,8 @@ namespace Helper
 		public string SelectedDataID = null;
 		public string SelectedFullName = null;
 		public ConfigurationItem SelectedValue = null;
+		public string UserName = null;
+		public string Password = null;
 		private EventHandler<SelectedItemEventArgs> _selectedItemChanged = null;
 		private EventHandler<SelectedValueEventArgs> _selectedValueChanged = null;
 

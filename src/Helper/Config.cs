@@ -558,9 +558,9 @@ namespace Helper
         XmlSerializer ConfigSer = new XmlSerializer(newConfig.GetType());
         // The path depends on the application's base folder, so the file is looked up beside the
         // executable (also under mono-service), not in the current working directory.
-        StreamReader reader = new StreamReader(AppDomain.CurrentDomain.BaseDirectory + "\\ProviderDispatcher.xml");
+        using (StreamReader reader = new StreamReader(AppDomain.CurrentDomain.BaseDirectory + "\\ProviderDispatcher.xml"))
+          newConfig = ConfigSer.Deserialize(reader) as Config;
         // If the cast yields null, the next line throws and the catch turns it into a null result.
-        newConfig = ConfigSer.Deserialize(reader) as Config;
         // A missing PageControlPort element leaves the int at 0, so 0 is read as "not set" and
         // replaced with the default. An explicit 0 in the file is indistinguishable and also
         // becomes 4567.

@@ -42,6 +42,7 @@ namespace Helper
             // other threads hold the old lock would leave them synchronising on a different
             // object.
             _lockFileStreamStatic = new object();
+            _fileStream?.Close();
             OpenFile();
             // If opening failed, _fileIsOpen stays false and no start banner is written.
             if (_fileStream == null)
@@ -110,7 +111,7 @@ namespace Helper
         {
             lock (_lockFileStreamStatic)
             {
-                if (_fileStream != null)
+                if (_fileStream != null && _fileStream.CanSeek)
                 {
                     // The flag is cleared before flushing, so IsFileOpen reports false even if
                     // Flush or Close throws.
@@ -160,7 +161,7 @@ namespace Helper
             CheckDayChange();
             lock (_lockFileStreamStatic)
             {
-                if (_fileStream != null)
+                if ((_fileStream == null ? false : _fileStream.CanSeek))
                 {
                     byte[] bytes = Encoding.Default.GetBytes(String.Concat(GetLogPrefix(), "########## ", text, " ##########", Environment.NewLine));
                     _fileStream.Write(bytes, 0, bytes.Length);
@@ -334,10 +335,8 @@ namespace Helper
         private void CheckDayChange()
         {
             DateTime dateTime = DateTime.Now;
-            // Only the day of the month is compared. Because of that, a restart on the same day
-            // number of a later month keeps the old file, while a change of month alone does not
-            // roll over.
-            if (dateTime.Day != _todayDate.Day)
+            // The whole date is compared, so any later day rolls over to a new file.
+            if (dateTime.Date != _todayDate.Date)
             {
                 lock (_lockFileStreamStatic)
                 {
@@ -353,7 +352,7 @@ namespace Helper
                 // This runs outside the lock and calls WriteLine, which calls CheckDayChange
                 // again. That second call does not recurse, because _todayDate has already been
                 // set to the new day.
-                WriteLine(String.Concat("NEW DEBUG LOG FOLDER INIT, DAY = ", Assembly.GetExecutingAssembly().GetName().Version.ToString()));
+                WriteLine(String.Format("NEW DEBUG LOG FOLDER INIT, DAY = {0:yyyy-MM-dd}", _todayDate));
             }
             _currentDate = dateTime;
         }

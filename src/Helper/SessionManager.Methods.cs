@@ -27,15 +27,18 @@ namespace Helper
         /// <returns>Ergebnis der Anmeldung, 1 wenn erfolgreich.</returns>
         public int Add(Guid guid, string name, string pw, bool force)
         {
-            if (IsPresent(guid))
-            {
-                _lastUser = name;
-                _lastPw = pw;
-                return 1;
-            }
             if( string.IsNullOrWhiteSpace(pw) && force)
             {
                 pw = Strs.notsec;
+            }
+            if (IsPresent(guid))
+            {
+                CfgSession present = _sessions[guid];
+                if (present.View.ValidateUser(name, pw) != 1)
+                    return 0;
+                present.UserName = name;
+                present.Password = pw;
+                return 1;
             }
 
             DateTime time = DateTime.Now;
@@ -60,8 +63,8 @@ namespace Helper
             {
                 newSession.SetSelection(null, EChange.wsChangeAll);
                 newSession.ClearCache();
-                _lastUser = name;
-                _lastPw = pw;
+                newSession.UserName = name;
+                newSession.Password = pw;
                 _sessions[guid] = newSession;
             }
             return result;
@@ -75,8 +78,6 @@ namespace Helper
         /// <returns>true wenn erfolgreich, false wenn fehlgeschlagen.</returns>
         public bool Remove(Guid guid)
         {
-            _lastUser = "";
-            _lastPw = "";
             return _sessions.Remove(guid);
         }
 
@@ -142,24 +143,8 @@ namespace Helper
             _sessions.TryGetValue(uuid, out cs);
             if (cs == null)
             {
-
-                try
-                {
-                    DateTime time = DateTime.Now;
-                    cs = new CfgSession(time.AddMinutes(ArrayLookup.GetDouble(10)));
-                    _sessions[uuid] = cs;
-                    if (string.IsNullOrWhiteSpace(_lastUser))
-                    {
-                        _lastUser = Global.Cfg.PageControlUser;
-                        _lastPw = Strs.notsec;
-                    }
-                    cv = ReAct(cs);
-                }
-                catch (Exception ex)
-                {
-                    Global.LogException(ex, Strs.ProductName+Strs.ViewCtrl);
-                    cv = null;
-                }
+                // Only a session that Add has logged in has a view.
+                cv = null;
             }
             else
             {
@@ -171,7 +156,7 @@ namespace Helper
                 {
                     try { 
                         Global.LogException(ex, Strs.ProductName + Strs.errsCvC);
-                        if(cs.View.ValidateUser(_lastUser, _lastPw) == 1)
+                        if(cs.View.ValidateUser(cs.UserName, cs.Password) == 1)
                             cv = cs.View;
                         else
                             cv = null;
@@ -201,7 +186,7 @@ namespace Helper
             cs.View = updatedCView;
             cs.View.Update();
             Thread.Sleep(10);
-            cs.View.ValidateUser(_lastUser, _lastPw);
+            cs.View.ValidateUser(cs.UserName, cs.Password);
             return cs.View;
         }
 
@@ -222,7 +207,7 @@ namespace Helper
             }
             else
             {
-                return GetView(uuid).GetItemFromPath(target);
+                return GetView(uuid)?.GetItemFromPath(target);
             }
         }
 
@@ -391,10 +376,10 @@ namespace Helper
         /// <param name="target">Ist-Pfad auf ein Element</param>
         public ConfigurationItem GetItemFromCache(Guid uuid, string target)
         {
-            string path = GetView(uuid).GetItemFromPath(target).FullPath();
+            string path = GetView(uuid)?.GetItemFromPath(target)?.FullPath();
             CfgSession session;
             _sessions.TryGetValue(uuid, out session);
-            ConfigurationItem item = session.GetItemFromCache(path);
+            ConfigurationItem item = path == null ? null : session.GetItemFromCache(path);
             if (item == null)
                 return null;
             return item;
@@ -412,7 +397,7 @@ namespace Helper
         /// <returns>Datenelement</returns>
         public ConfigurationItem GetItemByID(Guid uuid, string target)
         {
-            return GetView(uuid).GetItemByID(target);
+            return GetView(uuid)?.GetItemByID(target);
         }
 
 
@@ -519,6 +504,10 @@ namespace Helper
                         {
                             return false;
                         }
+                    }
+                    else
+                    {
+                        return false;
                     }
                 }
                 cs.SetSelection(toSelect, EChange.wsChangeStructure);

@@ -16,9 +16,6 @@ namespace Helper
 
         private System.Timers.Timer _timer;
 
-        private string _lastUser;
-        private string _lastPw;
-
         private string ConnectionString = "";
         public SessionManager(string loginname)
         {
@@ -130,7 +127,7 @@ namespace Helper
         {
             CfgSession s;
             _sessions.TryGetValue(uuid, out s);
-            return s.SelectedItem.GetID();
+            return s?.SelectedItem?.GetID();
         }
 
 
@@ -144,7 +141,7 @@ namespace Helper
         {
             CfgSession s;
             _sessions.TryGetValue(uuid, out s);
-            return s.SelectedItem.FullPath();
+            return s?.SelectedItem?.FullPath();
         }
 
 
@@ -156,7 +153,7 @@ namespace Helper
         /// <returns>true wenn aktiv, false wenn nicht aktiv.</returns>
         public bool IsItemActive(Guid uuid, string item)
         {
-            if(GetItem(uuid, item).Properties[Strs.ActiveState].Value != Strs.Active)
+            if(GetItem(uuid, item)?.Properties[Strs.ActiveState].Value != Strs.Active)
             {
                 return false;
             }
@@ -247,6 +244,8 @@ namespace Helper
                 return Strs.IncompleteArgumentExceptionText;
             s.SetSelection(null);
             ConfigurationItem toReturn = check.CreateItem(whatID, whatid);
+            if (toReturn == null)
+                return Strs.IncompleteArgumentExceptionText;
             s.SetSelection(toReturn, EChange.wsChangeNames);
             return toReturn.GetID();
         }
@@ -340,7 +339,9 @@ namespace Helper
             var subj = GetItem(uuid, item);
             if(subj != null)
             {
-                int chosen = Int32.Parse(id);
+                int chosen;
+                if (!Int32.TryParse(id, out chosen))
+                    return Strs.IllegalArgumentExceptionText;
                 subj.Convert(chosen);
                 return Strs.RenameItemOutputText;
             }
@@ -359,7 +360,9 @@ namespace Helper
         {
             CfgSession cs;
             _sessions.TryGetValue(uuid, out cs);
-            ConfigurationItem chosen = cs.GetSelectedItem();
+            ConfigurationItem chosen = cs?.GetSelectedItem();
+            if (chosen == null)
+                return null;
             if((!string.IsNullOrWhiteSpace(name))  )
             {
                 chosen.Value = name;
@@ -379,7 +382,9 @@ namespace Helper
             CfgSession cs;
             _sessions.TryGetValue(uuid, out cs);
 
-            var selection = cs.GetSelectedItem();
+            var selection = cs?.GetSelectedItem();
+            if (selection == null)
+                return null;
             cs.SetSelection(null); 
             selection.SetFolderName(name);
             cs.SetSelection(selection, EChange.wsChangeNames);
@@ -408,6 +413,8 @@ namespace Helper
             {
                 var why = s.GetSelectedItem();
                 ConfigurationItem subj = GetItem(uuid, target);
+                if (subj == null)
+                    return null;
                 val = "";
                 if (dict.ContainsKey(Strs.value))
                 {
@@ -419,7 +426,7 @@ namespace Helper
                 }
                 s.SetSelection(subj.GetParent(), EChange.wsChangeAll);
                 Thread.Sleep(10);
-                SetSelectedItem(uuid, why.GetID());
+                SetSelectedItem(uuid, why?.FullPath());
                 s.ClearCache();
 
                 return subj.GetID();

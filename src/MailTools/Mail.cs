@@ -168,7 +168,8 @@ namespace MailTools
 					// Send result is mapped to 0 on success and -1 on failure before the page
 					// server is notified.
 					status = this.smtp.Send() ? 0 : -1;
-					reported = this.NotifyPageServer(mb, status);
+					reported = true;
+					this.NotifyPageServer(mb, status);
 					this.smtp.ResetMessage();
 					if (status == 0)
 					{
@@ -229,6 +230,7 @@ namespace MailTools
 				{
 					this.NotifyPageServer(mb, ArrayLookup.GetInt(120));
 				}
+				this.smtp.ResetMessage();
 				result = ArrayLookup.GetInt(120);
 			}
 			catch (Exception)
@@ -296,7 +298,7 @@ namespace MailTools
 			{
 				Global.WriteLog(string.Concat(StringTable.bai(2811), status.ToString()));
 			}
-			// Always returns true once reached, which is what marks the result as reported.
+			// Always returns true once reached.
 			return true;
 		}
 
@@ -501,7 +503,7 @@ namespace MailTools
 			{
 				// The cached client is disposed and cleared, so the next poll creates a new one
 				// and the failure is also written to the notification file.
-				this.FlushLog(this.pop3.Log);
+				this.FlushLog(this.pop3?.Log);
 				this.ReportException(ex);
 				if (this.pop3 != null)
 				{

@@ -41,7 +41,7 @@ namespace Portech
         private System.Timers.Timer m_Timer;
         /// <summary>
         /// Filled from SendSMS, which can run on an MQTT handler thread, and drained on the timer
-        /// thread. The queue itself has no lock.
+        /// thread. Enqueue and Dequeue lock the queue.
         /// </summary>
         private Queue<SMS> m_Queue = new Queue<SMS>();
         private object lockTX, lockReconnect;
@@ -239,11 +239,13 @@ namespace Portech
                         {
                             m_Log.WriteLine("MQTT Reconnect to " + MQTTServer);
                             // The old client is replaced by a new instance built from the stored
-                            // options. The new one gets neither the received and disconnected
-                            // handlers nor the topic subscription.
+                            // options, which gets the topic subscription and both handlers again.
                             mqtt.Dispose();
                             mqtt = (MQTTnet.Client.MqttClient)factory.CreateMqttClient();
                             await mqtt.ConnectAsync(mqttOptions);
+                            await mqtt.SubscribeAsync(MQTTTopicSMSSend);
+                            mqtt.UseApplicationMessageReceivedHandler(async r => { await ReceivedHandler(factory, (r)); });
+                            mqtt.UseDisconnectedHandler(async d => { await DisconnectedHandler(factory, (d)); });
                             m_Log.WriteLine("MQTT Reconnected => Restart Filter");
                             // Loops once more, so the next pass finds the client connected and
                             // breaks.
@@ -325,7 +327,8 @@ namespace Portech
                 m_Log.WriteLine("New SMS to send to: {0} with: {1} ExtendedID={2}", number, message, extendedID);
             }
             var sms = new SMS(message, number, extendedID);
-            m_Queue.Enqueue(sms);
+            lock (m_Queue)
+                m_Queue.Enqueue(sms);
         }
 
         /// <summary>
@@ -380,10 +383,9 @@ namespace Portech
                             }
                             if ((DateTime.Now - m_LastInbox).TotalSeconds >= m_InboxInterval)
                             {
-                                // Not awaited, so the cycle can reach ReleaseModule while the
-                                // inbox task is still running. The CMGD deletes and the MQTT
-                                // publishes may then run after the release.
-                                CheckInboxAsync();
+                                // Waited for, so the CMGD deletes and the MQTT publishes end
+                                // before the module is released.
+                                CheckInboxAsync().Wait();
                             }
                         }
                     }
@@ -704,6 +706,7 @@ namespace Portech
                         // outer catch only logs it, and the next cycle tries again at the slower
                         // interval.
                         m_ptTCP.Client.Disconnect(false);
+                        m_ptTCP.Close();
                         m_ptTCP = new TcpClient(IP, Port);
                     }
                     if (m_ptTCP != null && m_ptTCP.Connected)
@@ -772,7 +775,8 @@ namespace Portech
                     SMS sms = null;
 
                     bool success = false;
-                    sms = m_Queue.Dequeue();
+                    lock (m_Queue)
+                        sms = m_Queue.Dequeue();
                     sw.Restart();
                     // The number goes inside double quotes in AT+CMGS, so a quote or a control
                     // character would break the command. Such messages are dropped.
@@ -876,7 +880,8 @@ namespace Portech
                     if (!string.IsNullOrEmpty(cmd))
                     {
                         byte[] bytText = Encoding.UTF8.GetBytes(cmd + "\r\n");
-                        m_Log.WriteLine("TX: " + cmd.Trim(new char[] { '\r', '\n', '\0' }));
+                        // The login password is logged masked, as SetupModem does.
+                        m_Log.WriteLine("TX: " + (cmd == Password ? "***" : cmd.Trim(new char[] { '\r', '\n', '\0' })));
                         m_ptTCP.Client.Send(bytText);
                     }
 

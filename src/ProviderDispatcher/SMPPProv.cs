@@ -55,9 +55,12 @@ namespace ProviderDispatcher
             {
                 m_Timer.Stop();
                 SMPPXML xml = null;
-                if (m_Stack.Count > 0)
+                lock (m_Stack)
                 {
-                    xml = m_Stack.Pop();
+                    if (m_Stack.Count > 0)
+                    {
+                        xml = m_Stack.Pop();
+                    }
                 }
 
                 if (xml != null)
@@ -115,7 +118,10 @@ namespace ProviderDispatcher
         public void Add(SMPPXML xml)
         {
 
-            m_Stack.Push(xml);
+            lock (m_Stack)
+            {
+                m_Stack.Push(xml);
+            }
             if (!m_Timer.Enabled)
             {
                 m_Timer.Start();
@@ -168,7 +174,7 @@ namespace ProviderDispatcher
             try
             {
                 int ret;
-                bool success = true;
+                bool success = false;
                 string MessageID = "";
                 EncodingEnum encoding;
                 switch (xml.Encoding)
@@ -209,7 +215,6 @@ namespace ProviderDispatcher
                     switch (ret)
                     {
                         case (int)ErrorCodeEnum.SMPP_ERROR_OK:
-                            success = false;
                             break;
                         case (int)ErrorCodeEnum.SMPP_ERROR_QUEUE_FULL_AFTER_WAIT:
                             success = true;
@@ -230,7 +235,7 @@ namespace ProviderDispatcher
                 if (!success)
                 {
                     Global.WriteLog("SMPP: Message submited MessageID: " + MessageID + " To: " + xml.Destination + " ID: " + xml.GUID.ToString("N").ToUpper());
-                    Global.SendCallResultToPageServer(xml.PageServerPort, xml.GUID.ToString("N").ToUpper(), "error " + ret, 18);
+                    Global.SendCallResultToPageServer(xml.PageServerPort, xml.GUID.ToString("N").ToUpper(), "", 0);
                 }
                return !success;
 

@@ -131,12 +131,11 @@ namespace ProviderDispatcher
         }
 
         /// <summary>
-        /// This reports false while the worker is sleeping, because a sleeping thread is in the
-        /// WaitSleepJoin state, not Running.
+        /// True while the worker thread runs, also while it sleeps between runs.
         /// </summary>
         public bool IsAlive()
         {
-            return _activeProviderThread?.ThreadState == ThreadState.Running;
+            return _activeProviderThread != null && _activeProviderThread.IsAlive;
         }
 
         /// <summary>

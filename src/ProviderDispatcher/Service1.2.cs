@@ -95,13 +95,13 @@ namespace ProviderDispatcher
             m_Listener.Stop();
             Global.WriteLog("Service STOP");
 
-            if ((smsGatewayThread != null) && (smsGatewayThread.ThreadState == ThreadState.Running))
+            if ((smsGatewayThread != null) && smsGatewayThread.IsAlive)
             {
                 smsGatewayThread.Abort();
             }
 
             Global.WriteLog("scriptProviderThread: " + scriptProviderThread.ManagedThreadId + " State: " + scriptProviderThread.ThreadState);
-            if ((scriptProviderThread != null) && ((scriptProviderThread.ThreadState != ThreadState.Aborted) || (scriptProviderThread.ThreadState != ThreadState.Stopped)))
+            if ((scriptProviderThread != null) && ((scriptProviderThread.ThreadState != ThreadState.Aborted) && (scriptProviderThread.ThreadState != ThreadState.Stopped)))
             {
                 if (sp != null)
                 {
@@ -138,7 +138,7 @@ namespace ProviderDispatcher
         }
         ~SocketDispatch()
         {
-            if ((smsGatewayThread != null) && (smsGatewayThread.ThreadState == ThreadState.Running))
+            if ((smsGatewayThread != null) && smsGatewayThread.IsAlive)
             {
                 smsGatewayThread.Abort();
             }
@@ -373,7 +373,7 @@ namespace ProviderDispatcher
             }
             catch (Exception ex)
             {
-
+                ((TcpClient)client).Close();
                 Global.WriteException("HandleClientComm", ex);
             }
 

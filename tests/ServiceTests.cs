@@ -1,5 +1,8 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
+using System.Linq;
+using System.Reflection;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Net.Sockets;
@@ -37,14 +40,20 @@ namespace ProviderDispatcher.Tests
         }
 
         [Fact]
-        public void RelayConstructorReturnsWithItsCommandPortListening()
+        public void RelayConstructorReturnsAndItsCommandPortQueuesSmsOldestFirst()
         {
             int port = Global.Cfg.SMSCommandPort;
             Global.Cfg.SMSCommandPort = 9989;
             try
             {
-                Assert.True(Task.Run(() => new SmsPageRelay(500, true, false)).Wait(10000));
-                Assert.Equal("str944", ServiceFixture.Exchange(9989, "none\n"));
+                Task<SmsPageRelay> relay = Task.Run(() => new SmsPageRelay(500, true, false));
+                Assert.True(relay.Wait(10000));
+                // No SETPARA, so no send loop takes them out of the queue.
+                Assert.Equal("str944", ServiceFixture.Exchange(9989, "str820;1;+4911;first\n"));
+                Assert.Equal("str944", ServiceFixture.Exchange(9989, "str820;2;+4922;second\n"));
+                var queue = (IEnumerable<Evrito.SMS.SMSMessage>)typeof(SmsPageRelay)
+                    .GetField("SendSMSMsgQueue", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(relay.Result);
+                Assert.Equal(new[] { "+4911", "+4922" }, queue.Select(m => m.Number));
             }
             finally
             {

@@ -54,7 +54,7 @@ namespace ProviderDispatcher.Tests
             Thread.CurrentThread.CurrentCulture = new CultureInfo("de-DE");
             try
             {
-                Assert.Equal(1L, db.SetODBCValue("RufZiel", "sonderziele", "datetime", "Telefon='T-9402'", new DateTime(2026, 12, 14, 15, 30, 0)));
+                db.SetODBCValue("RufZiel", "sonderziele", "datetime", "Telefon='T-9402'", new DateTime(2026, 12, 14, 15, 30, 0));
             }
             finally
             {

@@ -48,6 +48,7 @@ namespace ProviderDispatcher.Tests
             {
                 Task<SmsPageRelay> relay = Task.Run(() => new SmsPageRelay(500, true, false));
                 Assert.True(relay.Wait(10000));
+                Thread.Sleep(500); // the listener thread starts listening
                 // No SETPARA, so no send loop takes them out of the queue.
                 Assert.Equal("str944", ServiceFixture.Exchange(9989, "str820;1;+4911;first\n"));
                 Assert.Equal("str944", ServiceFixture.Exchange(9989, "str820;2;+4922;second\n"));

@@ -94,6 +94,15 @@ namespace ProviderDispatcher.Tests
         }
 
         [Fact]
+        public void AddNewItemUnderAnItemThatIsNoGroupGivesTheErrorAndKeepsTheSelection()
+        {
+            Assert.True(manager.SetSelectedItem(session, "\\Site\\Pager"));
+            var dict = new Dictionary<string, string> { { "cmcmd", "5\tNew" }, { "btyli", "" } };
+            Assert.Equal(Strs.IncompleteArgumentExceptionText, manager.AddNewItem(session, dict, null));
+            Assert.Equal("\\Site\\Pager", manager.GetSelectedItemFullName(session));
+        }
+
+        [Fact]
         public void IsGroupTakesClassTypes100To199()
         {
             Assert.Equal(-1, manager.IsGroup(Guid.NewGuid()));

@@ -125,12 +125,15 @@ namespace CfgManagerLib
 
         /// <summary>
         /// Adds a child of the type the data file defines for itemNumber: its class type, and its
-        /// properties set to their defaults. The new item is named by its id.
+        /// properties set to their defaults. The new item is named by its id. Null, as documented,
+        /// where this item is no group (class types 100 to 199, as SessionManager.IsGroup reads them) nor a folder (0).
         /// </summary>
         public ConfigurationItem CreateItem(int itemNumber, string id)
         {
             lock (ConfigData.Sync)
             {
+                if (classType != 0 && (classType < 100 || classType > 199))
+                    return null;
                 ConfigurationItem type = ConfigData.FindType(itemNumber)
                     ?? throw new ArgumentException("No type for item number " + itemNumber);
                 ConfigurationItem item = new ConfigurationItem(this, id, id, itemNumber, type.classType, type.writable);

@@ -111,7 +111,7 @@ namespace Helper
         {
             lock (_lockFileStreamStatic)
             {
-                if (_fileStream != null && _fileStream.CanSeek)
+                if ((_fileStream == null ? false : _fileStream.CanSeek))
                 {
                     // The flag is cleared before flushing, so IsFileOpen reports false even if
                     // Flush or Close throws.

@@ -126,7 +126,8 @@ namespace CfgManagerLib
         /// <summary>
         /// Adds a child of the type the data file defines for itemNumber: its class type, and its
         /// properties set to their defaults. The new item is named by its id. Null, as documented,
-        /// where this item is no group (class types 100 to 199, as SessionManager.IsGroup reads them) nor a folder (0).
+        /// where this item is no group (class types 100 to 199, as SessionManager.IsGroup reads
+        /// them) nor a folder (class type 0).
         /// </summary>
         public ConfigurationItem CreateItem(int itemNumber, string id)
         {

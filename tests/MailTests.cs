@@ -61,7 +61,7 @@ namespace ProviderDispatcher.Tests
                     WriteMail(Path.Combine(folder, "1-alarm.eml"), "Alarm 4711", "report.pdf");
                     WriteMail(Path.Combine(folder, "2-shift.eml"), "Shift change");
                     // This poll downloads and counts both, then stops at Mail's message store, which the
-                    // constructor never made (its hidden folder separator, GAPS §0); its result is not checked.
+                    // constructor never made (its hidden folder separator); its result is not checked.
                     MessageDispatcher.Dispatch(Request("str7342", user, Pop3Port));
                     Assert.Contains("str14911=\"2\"", MessageDispatcher.Dispatch(Request("str7321", user, Pop3Port)));
 
@@ -93,7 +93,7 @@ namespace ProviderDispatcher.Tests
                         SSLMode = 0, Auth = "str668", AttachmentFiles = pdf + ";" + Path.Combine(folder, "missing.pdf"), PageServerPort = "4567"
                     };
                     // The arguments MailWorker.SendQueuedMail passes; its token is the GUID in a hidden format, so a
-                    // plain one here. After the send, the page server report stops at a hidden Guid format (GAPS §0).
+                    // plain one here. After the send, the page server report stops at a hidden Guid format.
                     Record.Exception(() => new Mail().SendMail("TOKEN", mb.Server, mb.Port, mb.User, mb.Pass, mb.Timeout, mb.To, mb.From,
                         mb.Subject, mb.Body, mb.SSLMode, mb.Auth, mb.AttachmentFiles, 0, true, mb, 10));
 

@@ -343,25 +343,25 @@ namespace Alarm
                             return builder.ToString();
                         }
 
-                        object obj2 = command.ExecuteScalar();
-                        if (obj2 == null)
+                        object value = command.ExecuteScalar();
+                        if (value == null)
                         {
                             return null;
                         }
-                        if (obj2.GetType() == typeof(byte[]))
+                        if (value.GetType() == typeof(byte[]))
                         {
-                            byte[] bytes = obj2 as byte[];
-                            obj2 = Encoding.Default.GetString(bytes, 0, bytes.Length);
+                            byte[] bytes = value as byte[];
+                            value = Encoding.Default.GetString(bytes, 0, bytes.Length);
                         }
                         if (fieldtype == "string" || fieldtype == "int" || fieldtype == "text")
                         {
-                            return Convert.ToString(obj2);
+                            return Convert.ToString(value);
                         }
                         if (fieldtype == "long" || fieldtype == "uint")
                         {
-                            return Convert.ToInt64(obj2);
+                            return Convert.ToInt64(value);
                         }
-                        return Convert.ToString(obj2);
+                        return Convert.ToString(value);
                     }
                 }
             }

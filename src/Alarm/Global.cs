@@ -236,9 +236,9 @@ namespace Alarm
                     if (tronPipe.IsConnected && tronPipe.CanWrite)
                     {
                         var buf = new byte[8];
-                        var mask = new byte[] { 2 };
+                        var command = new byte[] { 2 };
                         //Comando senden
-                        tronPipe.Write(mask, 0, 1);
+                        tronPipe.Write(command, 0, 1);
                         // Short pause so the server can answer before Read; without it Read may
                         // block or return fewer bytes.
                         System.Threading.Thread.Sleep(10);

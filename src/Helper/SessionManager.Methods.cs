@@ -309,12 +309,12 @@ namespace Helper
         /// <returns>das neue Element.</returns>
         public ConfigurationItem ToggleItemActive(Guid uuid, string target)
         {
-            bool where = IsItemActive(uuid, target);
+            bool isActive = IsItemActive(uuid, target);
             ConfigurationItem current = GetItem(uuid, target);
             if (current != null)
             {
                 SetSelectedItem(uuid, ref current, EChange.wsChangeMembers);
-                if (where)
+                if (isActive)
                 {
                     current.Properties[Strs.ActiveState].Value = Strs.InActive;
                 }

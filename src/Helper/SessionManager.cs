@@ -234,16 +234,16 @@ namespace Helper
             string[] parts = cmd.Split('\t');
             if (parts.Length != 2)
                 return Strs.IncompleteArgumentExceptionText;
-            var check = s.SelectedItem;
-            int whatID;
-            if (!int.TryParse(parts[0], out whatID))
+            var parent = s.SelectedItem;
+            int itemNumber;
+            if (!int.TryParse(parts[0], out itemNumber))
                 return Strs.IncompleteArgumentExceptionText;
-            string whatid = parts[1].Trim();
+            string newItemId = parts[1].Trim();
 
-            if (currentItem == null || string.IsNullOrWhiteSpace(whatid) || currentItem.GetItemProperty(EItemProperty.wicpWritable) == 0)
+            if (currentItem == null || string.IsNullOrWhiteSpace(newItemId) || currentItem.GetItemProperty(EItemProperty.wicpWritable) == 0)
                 return Strs.IncompleteArgumentExceptionText;
             s.SetSelection(null);
-            ConfigurationItem toReturn = check.CreateItem(whatID, whatid);
+            ConfigurationItem toReturn = parent.CreateItem(itemNumber, newItemId);
             if (toReturn == null)
                 return Strs.IncompleteArgumentExceptionText;
             s.SetSelection(toReturn, EChange.wsChangeNames);
@@ -411,7 +411,7 @@ namespace Helper
             string val;
             if (s != null)
             {
-                var why = s.GetSelectedItem();
+                var previousItem = s.GetSelectedItem();
                 ConfigurationItem subj = GetItem(uuid, target);
                 if (subj == null)
                     return null;
@@ -426,7 +426,7 @@ namespace Helper
                 }
                 s.SetSelection(subj.GetParent(), EChange.wsChangeAll);
                 Thread.Sleep(10);
-                SetSelectedItem(uuid, why?.FullPath());
+                SetSelectedItem(uuid, previousItem?.FullPath());
                 s.ClearCache();
 
                 return subj.GetID();

@@ -13,7 +13,7 @@ namespace Helper
     /// </summary>
     public class FileDebug
     {
-        private string _executableName;
+        private string _executableFolder;
         private string _folder;
         private string _fullPathFileName;
         private string _fileName;
@@ -34,7 +34,7 @@ namespace Helper
         public void InitFileDebug(string logFolder, string fileName, string id, bool initLog)
         {
             _fileName = fileName;
-            _executableName = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
+            _executableFolder = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
             _folder = logFolder;
             _todayDate = DateTime.Now;
             _id = id;
@@ -75,12 +75,12 @@ namespace Helper
             // The folder is resolved against the directory of the executing assembly, not the
             // working directory. For example, folder "Logs", name "bus" and 2024-03-05 give "<exe
             // dir>\Logs\2024-03-05_bus.log".
-            _fullPathFileName = String.Concat(Path.Combine(_executableName, _folder), "\\", date, "_", _fileName, ".log");
+            _fullPathFileName = String.Concat(Path.Combine(_executableFolder, _folder), "\\", date, "_", _fileName, ".log");
             if (!File.Exists(_fullPathFileName))
             {
                 // CreateDirectory does nothing if the folder already exists, so the check before
                 // it only skips a redundant call.
-                Directory.CreateDirectory(Path.Combine(_executableName, _folder));
+                Directory.CreateDirectory(Path.Combine(_executableFolder, _folder));
             }
             if (!File.Exists(_fullPathFileName))
             {
@@ -144,16 +144,13 @@ namespace Helper
         
         public string GetLogPrefix()
         {
-            DateTime now;
             // The id is added to the prefix only when one is set, so lines from different ids in a
             // shared file can be told apart.
             if (String.IsNullOrEmpty(_id))
             {
-                now = DateTime.Now;
-                return String.Concat(now.ToString("yyyy-MM-dd HH:mm:ss.fff"), " ");
+                return String.Concat(DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss.fff"), " ");
             }
-            now = DateTime.Now;
-            return String.Concat(now.ToString("yyyy-MM-dd HH:mm:ss.fff"), " ", _id, " ");
+            return String.Concat(DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss.fff"), " ", _id, " ");
         }
         
         public void WriteHeader(string text)
@@ -322,12 +319,10 @@ namespace Helper
         {
             // Each byte takes the lock, writes and flushes on its own, so bytes from another
             // thread can interleave inside one buffer. A null array throws.
-            byte[] numArray = values;
             int num = 0;
-            while (num < numArray.Length)
+            while (num < values.Length)
             {
-                byte num1 = numArray[num];
-                WriteTX(num1);
+                WriteTX(values[num]);
                 num++;
             }
         }

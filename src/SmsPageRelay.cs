@@ -185,7 +185,7 @@ internal class SmsPageRelay
                     {
                         SMSMessage msg = this.SendSMSMsgQueue.Dequeue();
                         log.WriteHeader(string.Concat(StringTable.bai(4168), msg.Mode.ToString(), StringTable.bai(4185), msg.Number));
-                        if ((int)msg.Mode == 0)
+                        if (msg.Mode == SMSMessage.SMSMode.Redone_Smart)
                         {
                             if (this.m_UsePageSender)
                             {
@@ -196,7 +196,7 @@ internal class SmsPageRelay
                                 this.SendQuietSms(msg, ref client, ref log);
                             }
                         }
-                        else if ((int)msg.Mode == 1)
+                        else if (msg.Mode == SMSMessage.SMSMode.Informel_PageServer)
                         {
                             if (this.m_UsePageSender)
                             {
@@ -283,7 +283,7 @@ internal class SmsPageRelay
         string id = message.Substring(ArrayLookup.GetInt(4), message.IndexOf(StringTable.bai(1687)) - ArrayLookup.GetInt(4));
         start = message.IndexOf(StringTable.bai(683), end);
         string text = message.Substring(start + 4);
-        SMSMessage msg = new SMSMessage(text, number, (ulong)Convert.ToInt64(id), (SMSMessage.SMSMode)2);
+        SMSMessage msg = new SMSMessage(text, number, (ulong)Convert.ToInt64(id), SMSMessage.SMSMode.Incomming_Message);
         log.WriteLine(string.Concat(new string[] { StringTable.bai(3504), number, StringTable.bai(3476), id, StringTable.bai(1771), text }));
         string ack = string.Format(StringTable.bai(1643), id);
         byte[] ackBytes = Encoding.ASCII.GetBytes(ack);
@@ -358,7 +358,7 @@ internal class SmsPageRelay
                     string line = lines[i];
                     this.debug.WriteLine(StringTable.bai(977) + line);
                     byte[] reply;
-                    if (this.ProcessCommand(line.Trim(new char[0])))
+                    if (this.ProcessCommand(line.Trim()))
                     {
                         reply = Encoding.ASCII.GetBytes(StringTable.bai(944));
                     }
@@ -462,7 +462,7 @@ internal class SmsPageRelay
 
     private void OnSenderMessage(object sender, Portech.SMS e)
     {
-        SMSMessage msg = new SMSMessage(e.Message, e.Number, (ulong)Convert.ToInt64(e.Index), (SMSMessage.SMSMode)2);
+        SMSMessage msg = new SMSMessage(e.Message, e.Number, (ulong)Convert.ToInt64(e.Index), SMSMessage.SMSMode.Incomming_Message);
         if (this.m_PageControl)
         {
             this.ForwardToPageControl(msg);

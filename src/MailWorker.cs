@@ -90,8 +90,7 @@ class MailWorker
 
     internal int ReceiveMail(MailXML mXml)
     {
-        bool removeMailAfterWork = Global.Cfg.RemoveMailAfterWork;
-        if (removeMailAfterWork)
+        if (Global.Cfg.RemoveMailAfterWork)
         {
             mXml.RemoveMail = 1;
         }

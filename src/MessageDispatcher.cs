@@ -51,8 +51,7 @@ internal static class MessageDispatcher
             {
                 xmlMail = mailSerializer.Deserialize(objectXml) as MailXML;
             }
-            int port = xmlMail.Port;
-            prov_idf = string.Concat(xmlMail.Server, port.ToString(), xmlMail.User);
+            prov_idf = string.Concat(xmlMail.Server, xmlMail.Port.ToString(), xmlMail.User);
             if (string.Equals(prov_idf, StringTable.bai(7958)))
             {
                 prov_idf = xmlMail.ServerKey;
@@ -168,9 +167,7 @@ internal static class MessageDispatcher
                 Page_server.Add(sMPPXML);
                 if (Page_server.IsConnected)
                 {
-                    int pageServerPort = sMPPXML.PageServerPort;
-                    Guid guid = sMPPXML.GUID;
-                    Global.SendCallResultToPageServer(pageServerPort, guid.ToString(StringTable.bai(7238)).ToUpper(), StringTable.bai(7236), ArrayLookup.GetInt(3));
+                    Global.SendCallResultToPageServer(sMPPXML.PageServerPort, sMPPXML.GUID.ToString(StringTable.bai(7238)).ToUpper(), StringTable.bai(7236), ArrayLookup.GetInt(3));
                 }
             }
             catch (Exception ex)

@@ -276,22 +276,20 @@ namespace MailTools
 			{
 				Tron.WriteToTron(string.Concat(StringTable.bai(3391), mb.PageServerPort));
 			}
-			Guid guid = mb.GUID;
-			Tron.WriteToTron(string.Concat(StringTable.bai(3352), guid.ToString(StringTable.bai(2797)).ToUpper()));
+			Tron.WriteToTron(string.Concat(StringTable.bai(3352), mb.GUID.ToString(StringTable.bai(2797)).ToUpper()));
 			if (mb.PageServerPort.Length > 0)
 			{
 				// int.Parse throws on a non-numeric port; callers run this inside their own try
 				// blocks.
 				int pagePort = int.Parse(mb.PageServerPort);
-				guid = mb.GUID;
 				if (status == 0)
 				{
-					Global.SendCallResultToPageServer(pagePort, guid.ToString(StringTable.bai(2797)).ToUpper(), "", status);
+					Global.SendCallResultToPageServer(pagePort, mb.GUID.ToString(StringTable.bai(2797)).ToUpper(), "", status);
 				}
 				else
 				{
 					// Any non-zero status is reported to the page server as a single failure code.
-					Global.SendCallResultToPageServer(pagePort, guid.ToString(StringTable.bai(2797)).ToUpper(), "", ArrayLookup.GetInt(89));
+					Global.SendCallResultToPageServer(pagePort, mb.GUID.ToString(StringTable.bai(2797)).ToUpper(), "", ArrayLookup.GetInt(89));
 				}
 			}
 			else

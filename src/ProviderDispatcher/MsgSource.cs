@@ -280,14 +280,12 @@ namespace ProviderDispatcher
             TimeSpan timeSpan = DateTime.Now - LastConfigRead;
             if (timeSpan.TotalSeconds > cfgIntervall * ArrayLookup.GetDouble(7))
             {
-                // The age is read into a local to format it for the log line.
-                double num = timeSpan.TotalSeconds;
                 Global.WriteLog(string.Concat(new string[]
                 {
                     StringTable.bai(6555),
                     Name,
                     StringTable.bai(6544),
-                    num.ToString(),
+                    timeSpan.TotalSeconds.ToString(),
                     StringTable.bai(6509)
                 }));
                 return true;
@@ -313,23 +311,17 @@ namespace ProviderDispatcher
                 return false;
             }
 
-            // Each value is copied to a local and compared with the other source's value.
-            bool flag = Active;
-            if (!flag.Equals(msg.Active))
+            if (!Active.Equals(msg.Active))
                 return false;
-            flag = OnChange;
-            if (!flag.Equals(msg.OnChange))
+            if (!OnChange.Equals(msg.OnChange))
                 return false;
-            flag = SendOK;
-            if (!flag.Equals(msg.SendOK))
+            if (!SendOK.Equals(msg.SendOK))
                 return false;
 
-            int prioValue = Prio;
-            if (!prioValue.Equals(msg.Prio))
+            if (!Prio.Equals(msg.Prio))
                 return false;
 
-            double intervallValue = Intervall;
-            if (!intervallValue.Equals(msg.Intervall))
+            if (!Intervall.Equals(msg.Intervall))
                 return false;
 
             return true;

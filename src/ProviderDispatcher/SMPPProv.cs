@@ -155,7 +155,7 @@ namespace ProviderDispatcher
         {
 
             #region Initialize
-            int retcode = this.smppClient.smppInitializeSession(xml.SystemID, xml.Password, (int)Byte.Parse(xml.TON), (int)Byte.Parse(xml.NPI), xml.SystemType);
+            int retcode = this.smppClient.smppInitializeSession(xml.SystemID, xml.Password, Byte.Parse(xml.TON), Byte.Parse(xml.NPI), xml.SystemType);
             if (retcode != (int)ErrorCodeEnum.SMPP_ERROR_OK)
             {
                 Global.WriteLog("Initialization failed. Error: " + retcode);
@@ -210,7 +210,7 @@ namespace ProviderDispatcher
                 Global.WriteToTronChannel(sms,Global.TronUser.TRON_TraceUser16);
                 foreach (MessagePart mp in multipartMessage.Parts)
                 {
-                    ret = this.smppClient.smppSubmitMessageEx(xml.Destination, (int)Byte.Parse(xml.DestTON), (int)Byte.Parse(xml.DestNPI), xml.Source, (int)Byte.Parse(xml.SourceTON), (int)Byte.Parse(xml.SourceNPI), mp.Content, encoding, mp.UDH, Options, DateTime.Now, DateTime.Now, "", 0, mp.ExtendedParameters, out MessageID);
+                    ret = this.smppClient.smppSubmitMessageEx(xml.Destination, Byte.Parse(xml.DestTON), Byte.Parse(xml.DestNPI), xml.Source, Byte.Parse(xml.SourceTON), Byte.Parse(xml.SourceNPI), mp.Content, encoding, mp.UDH, Options, DateTime.Now, DateTime.Now, "", 0, mp.ExtendedParameters, out MessageID);
 
                     switch (ret)
                     {
@@ -256,7 +256,7 @@ namespace ProviderDispatcher
         }
         private bool SendMsgPart(SMPPXML xml, EncodingEnum Encoding, int Options, MessagePart mp, out int ret, out string MessageID)
         {
-            ret = this.smppClient.smppSubmitMessageEx(xml.Destination, (int)Byte.Parse(xml.DestTON), (int)Byte.Parse(xml.DestNPI), xml.Source, (int)Byte.Parse(xml.SourceTON), (int)Byte.Parse(xml.SourceNPI), mp.Content, Encoding, mp.UDH, Options, DateTime.Now, DateTime.Now, "", 0, mp.ExtendedParameters, out MessageID);
+            ret = this.smppClient.smppSubmitMessageEx(xml.Destination, Byte.Parse(xml.DestTON), Byte.Parse(xml.DestNPI), xml.Source, Byte.Parse(xml.SourceTON), Byte.Parse(xml.SourceNPI), mp.Content, Encoding, mp.UDH, Options, DateTime.Now, DateTime.Now, "", 0, mp.ExtendedParameters, out MessageID);
             if (ret == (int)ErrorCodeEnum.SMPP_ERROR_OK)
             {
                 return false;

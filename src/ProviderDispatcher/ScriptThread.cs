@@ -177,8 +177,7 @@ namespace ProviderDispatcher
             }
             catch (Exception ex)
             {
-                int threadId = _activeProviderThread.ManagedThreadId;
-                Global.WriteLog(threadId.ToString() + ex.ToString());
+                Global.WriteLog(_activeProviderThread.ManagedThreadId.ToString() + ex.ToString());
                 Thread.Sleep(_defaultTimeout);
             }
         }
@@ -249,8 +248,7 @@ namespace ProviderDispatcher
         {
             System.Guid guid = System.Guid.NewGuid();
             _fileDebugObject.WriteLine(StringTable.Get(2981) + guid.ToString());
-            object o = new ScriptEngineLib.ScriptEngineClass();
-            s = (ScriptEngineLib.ScriptEngine)o;
+            s = new ScriptEngineLib.ScriptEngineClass();
             globalScope = s.CreateScope(guid.ToString(), s.CreateBuiltinGlobalScope());
             ScriptEngineLib.Script script = globalScope.CreateCompiledScript(target);
             script.Execute();

@@ -162,8 +162,7 @@ namespace ProviderDispatcher
 
         private void InitScriptProvider()
         {
-            ScriptProvider scr = new ScriptProvider();
-            this.sp = scr;
+            this.sp = new ScriptProvider();
             try
             {
                 while (this.scriptProviderThread.IsAlive)
